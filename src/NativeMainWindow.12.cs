@@ -77,7 +77,7 @@ namespace MeshCentralRouter {
         /// temporary service over a user-session-only agent. Both action buttons stay disabled for
         /// the whole run and are re-enabled in finally, even when the user cancels.
         /// </summary>
-        private async Task DeployAgent(bool install, bool fullTemporary) {
+        private async Task DeployAgent(bool install, bool fullTemporary = false) {
             if (this.settingsUninstallButton != null) {
                 this.settingsUninstallButton.IsEnabled = false;
             }

@@ -164,79 +164,6 @@ namespace MeshCentralRouter {
                 return new List<AlmetiaInteractiveSession>();
             }
         }
-        private async System.Threading.Tasks.Task RefreshHomeDeviceAccess(bool rotate) {
-            // Once the user declines automatic temporary access, code rotation is skipped, while
-            // plain status refreshes still run.
-            if (rotate && automaticTemporaryAccessDeclined) return;
-            var node = client == null || client.currentNode == null ? null : FindLocalPanelNode() ?? client.currentNode;
-            // A current node of type 5 cannot be offered as a target of its own temporary access,
-            // so the card shows it as not connectable.
-            if (node == null || node.nodeid == client.currentNode.nodeid && client.currentNode.type == 5) {
-                SetHomeAccessUnavailable(T("قابل\u200Cاتصال نیست", "Not connectable"));
-                return;
-            }
-            // Prevent overlapping status or rotate calls. The finally block always clears the
-            // flag.
-            if (homeAccessBusy) return;
-            homeAccessBusy = true;
-            if (homeLocalAccessExpiry != null) {
-                homeLocalAccessExpiry.Text = rotate ? T("در حال ایجاد رمز...", "Creating code...") : T("در حال بررسی دسترسی...", "Checking access...");
-                homeLocalAccessExpiry.Foreground = Brush("#6E8298");
-            }
-            try {
-                var data = await PostDeviceAccess(rotate ? "rotate" : "status",
-                    new Dictionary<string, string> { { "nodeid", node.nodeid }, { "meshid", node.meshid }, { "currentNodeToken", client.currentNode != null && client.currentNode.type == 5 ? client.currentNode.tokenid : "" } });
-                long device = Convert.ToInt64(System.Text.RegularExpressions.Regex.Replace(Convert.ToString(data["deviceCode"]) ?? "", "[^0-9]", ""));
-                // Parsing to Int64 drops separators and leading zeros, and padding to 18 digits
-                // restores them. For example, "12-345" becomes 12345, then "000000000000012345",
-                // shown as "000000 000000 012345". An empty or digit-free code makes
-                // Convert.ToInt64 throw, and the catch below shows the device as unavailable.
-                string pattern = device.ToString().PadLeft(18, '0');
-                homeLocalDeviceCode.Text = pattern.Substring(0, 6) + " " + pattern.Substring(6, 6) + " " + pattern.Substring(12);
-                homeLocalAccessCode.Text = Convert.ToString(data["code"]);
-                var sessions = await RefreshHomeInteractiveSessions(node);
-                Dispatcher.BeginInvoke(new Action(() => {
-                    var panel = FindHomeConnectionPanel();
-                    // Several awaits ran before this point. If the local panel node changed
-                    // meanwhile, these sessions belong to another device and are dropped.
-                    if (panel == null || homeAccessStatus == null || node.nodeid != (FindLocalPanelNode() ?? client.currentNode).nodeid) return;
-                    foreach (UIElement child in panel.Children) {
-                        var card = child as Border;
-                        var grid = card == null ? null : card.Child as Grid;
-                        if (grid == null || grid.Children.Count < 3) continue;
-                        var button = grid.Children[2] as Button;
-                        // Only cards whose third grid child is the install button are updated.
-                        // Other cards are left as they are.
-                        if (button == null || !Equals(button.Tag, "home-almetia-install")) continue;
-                        button.Content = NormalButtonContent((currentAlmetiaView == null || currentAlmetiaView.IsLegacyControl) ? AlmetiaInstallButtonText() : T("کنترل سرویس ریموتو ویندوز", "Control Almetia Windows Service"), "\uE704", "#169BEA");
-                    }
-                    if (defaultSessionPicker != null) {
-                        // Keep the user's earlier choice across the rebuild. The first entry, with
-                        // an empty ChoiceId, stands for the primary session.
-                        string previous = Convert.ToString(defaultSessionPicker.SelectedValue);
-                        defaultSessionPicker.Items.Clear();
-                        defaultSessionPicker.Items.Add(new AlmetiaInteractiveSession { ChoiceId = "", Username = T("نشست اصلی (فعال یا انتخاب ویندوز)", "Primary session (active or Windows selector)"), State = "main" });
-                        foreach (var session in sessions) defaultSessionPicker.Items.Add(session);
-                        defaultSessionPicker.DisplayMemberPath = "DisplayName";
-                        defaultSessionPicker.SelectedValuePath = "ChoiceId";
-                        defaultSessionPicker.SelectedValue = previous ?? "";
-                        // The picker is shown only when the device reports at least one extra
-                        // session.
-                        DefaultRemoteSessionField.Visibility = sessions.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-                    }
-                }));
-                // remainingSeconds wins when positive. Otherwise the full expiresSeconds lifetime
-                // is used, counted from now.
-                homeAccessExpires = DateTime.Now.AddSeconds(Number(data, "remainingSeconds") > 0 ? Number(data, "remainingSeconds") : Number(data, "expiresSeconds"));
-                UpdateHomeAccessCountdown();
-                // This text is reached only after every step above succeeded.
-                homeAccessStatus.Text = T("دسترسی دائمی فعال است؛ رمز موقت به\u200Cطور خودکار تمدید می\u200Cشود.", "Persistent access is active; the temporary code renews automatically.");
-                homeAccessStatus.Foreground = Brush("#188D63");
-            } catch (Exception e) {
-                SetHomeAccessUnavailable(T("برای تازه\u200Cسازی امتحان کنید", "Try refreshing"));
-                if (homeLocalAccessExpiry != null) { homeLocalAccessExpiry.Text = HomeApprovalError(e, T("برای تازه\u200Cسازی امتحان کنید", "Try refreshing")); }
-            } finally { homeAccessBusy = false; }
-        }
         private void SetHomeAccessUnavailable(string message) {
             homeAccessExpires = DateTime.MinValue;
             if (homeLocalDeviceCode != null) homeLocalDeviceCode.Text = "—";
@@ -328,24 +255,6 @@ namespace MeshCentralRouter {
                 if (trigger != null) trigger.IsEnabled = true;
             }
         }
-        private async System.Threading.Tasks.Task<Dictionary<string, object>> PostDeviceAccess(string path, Dictionary<string, string> fields) {
-            // The 2.5-minute limit allows time for the destination user to approve before the
-            // request is abandoned.
-            var callerCancered = new System.Threading.CancellationTokenSource(System.TimeSpan.FromMinutes(2.5));
-            using (var http = Auth.CreateClient(true)) using (var content = new FormUrlEncodedContent(fields)) {
-                var response = await http.PostAsync(client.currentServer.ServerUrl + "deviceaccess/free/" + path, content, callerCancered.Token).ConfigureAwait(false);
-                string body = await response.Content.ReadAsStringAsync();
-                var js = new System.Web.Script.Serialization.JavaScriptSerializer();
-                var data = js.Deserialize<Dictionary<string, object>>(body);
-                // A call succeeds only with an HTTP success status and a truthy "success" field. A
-                // missing "success" key throws KeyNotFoundException instead. The server's
-                // "message", when present, becomes the error text that HomeApprovalError shows.
-                if (!response.IsSuccessStatusCode || data == null || !Convert.ToBoolean(data["success"])) {
-                    throw new InvalidOperationException(data != null && data.ContainsKey("message") ? Convert.ToString(data["message"]) : response.StatusCode.ToString());
-                }
-                return data;
-            }
-        }
         private List<AlmetiaInteractiveSession> ParseRemoteSessionChoices(Dictionary<string, object> data) {
             var result = new List<AlmetiaInteractiveSession>();
             object raw;
@@ -396,29 +305,6 @@ namespace MeshCentralRouter {
             dialog.Content = card;
             // Closing or cancelling returns null, and the caller then uses the first session.
             return dialog.ShowDialog() == true ? selected : null;
-        }
-        private async System.Threading.Tasks.Task OpenDeviceAccessGuest(Dictionary<string, object> data) {
-            long device = Convert.ToInt64(System.Text.RegularExpressions.Regex.Replace(Convert.ToString(data["deviceCode"]) ?? "", "[^0-9]", ""));
-            string pattern = device.ToString().PadLeft(18, '0');
-            // Without a daemonNodeId, the padded 18-digit device code serves as the node id part.
-            string daemonNodeId = data.ContainsKey("daemonNodeId") ? Convert.ToString(data["daemonNodeId"]) : pattern;
-            var node = new NodeClass {
-                nodeid = "node/" + client.currentServer.urlhost + "/" + daemonNodeId,
-                name = data.ContainsKey("name") ? System.Convert.ToString(data["name"]) : (pattern.Substring(0,6)+" "+pattern.Substring(6,6)+" "+pattern.Substring(12)),
-                meshid = data.ContainsKey("meshId") ? System.Convert.ToString(data["meshId"]) : "mesh",
-                host = data.ContainsKey("host") ? System.Convert.ToString(data["host"]) : pattern.Substring(12),
-                type = 3,
-                conn = 1, pwr = 1, icon = 1,
-                agentcaps = 1 | 2 | 8 | 16 | 32 | 64 | 128 | 256 | 512,
-                osdesc = "Windows",
-                dtw = data.ContainsKey("deviceToken") ? Convert.ToString(data["deviceToken"]) : "",
-                dbw = data.ContainsKey("tunnelSecret") ? Convert.ToString(data["tunnelSecret"]) : "",
-                db64 = "",
-                daemonNodeId = daemonNodeId,
-                deviceAccessVersion = device > 100000000L ? "device-id-rendezvous" : "device-code-services"
-            };
-            // The node is only described here. OpenNativeRouterNode receives just its id.
-            await OpenNativeRouterNode(node.nodeid, null);
         }
         private System.Windows.UIElement BuildDevicesPage() {
             var root = PageRoot(T("دستگاه\u200Cهای من", "My Devices"), T("مدیریت دستگاه\u200Cهای متصل به حساب کاربری شما", "Manage devices connected to your account"));

@@ -519,18 +519,6 @@ namespace MeshCentralRouter
             UpdateAgentActionButtons();
         }
 
-        private async System.Threading.Tasks.Task StopTemporaryAgentForServiceInstall()
-        {
-            selectionStatus.Text = T("در حال توقف اتصال موقت و آغاز نصب سرویس...", "Stopping the temporary connection and starting service installation..."); selectionStatus.Foreground = Brush("#C58A19");
-            // Stopping blocks for up to about 12 seconds, so it runs off the UI thread.
-            await System.Threading.Tasks.Task.Run(delegate { StopTemporarySupportService(); });
-            UpdateAgentActionButtons();
-            await InstallService();
-            UpdateAgentActionButtons();
-            if (client != null && cookies != null) { client.sessionCookie = cookies.sessionid; automaticServiceHostUpdated = false; PresetDevice(); }
-            selectionStatus.Text = T("سرویس ریموتو نصب و فعال شد.", "The Almetia service has been installed and activated."); selectionStatus.Foreground = Brush("#1BAA68");
-        }
-
         /// <summary>
         /// Does nothing when the service is not running. Elevation through runas may show a consent
         /// prompt, and declining it makes Process.Start throw.
@@ -554,44 +542,5 @@ namespace MeshCentralRouter
             while (DateTime.UtcNow < deadline && TemporarySupportServiceIsRunning()) System.Threading.Thread.Sleep(300);
         }
 
-        private async System.Threading.Tasks.Task UninstallInstalledService()
-        {
-            if (updateRequired) { ShowRequiredUpdateNotice(); return; }
-            UpdateAgentActionButtons();
-            if (!IsServiceInstalled()) { ShowAlignedMessage(T("حذف سرویس", "Remove Service"), T("سرویس ریموتو روی این سیستم نصب نیست.", "The Almetia service is not installed on this computer."), false); return; }
-            if (!await EnsureSubscriptionForLifecycle(true)) return;
-            if (MessageBox.Show(this, T("برای حذف پایدار سرویس، یک عملیات امن برای تأیید هویت دستگاه ساخته می‌شود و سپس پس از تأیید نصب سرویس، توکن سرویس و مسیر نصب سرویس باید حذف شوند. قبل از ساخت این عملیات، دستگاه همچنان به همین حساب وصل است و کنترل دور ادامه دارد. آیا اطمینان دارید؟", "For persistent service removal, a secure operation will first be created against the current local-device modifier. After this identity token is confirmed, the service token and all installed service files must be deleted. Until this operation is created, the device remains connected to this account and remote control remains available. Are you sure?"), Title, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-            // The same nonce is given to both the staged operation and the removal step, which
-            // ties them together.
-            string confirmationNonce = RandomHex(16);
-            try
-            {
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
-                SecureBootstrapOperation operation = await StageSecureOperation("uninstall", null, confirmationNonce);
-                // The operation token is read from the staged request JSON and must be confirmed
-                // before anything is removed. Any failure up to this point leaves the service
-                // untouched.
-                string operationToken = Convert.ToString(serializer.Deserialize<Dictionary<string, object>>(operation.requestJson)["operationToken"]);
-                await ConfirmLocalModifierAuthorizationForSensitiveAction(operationToken);
-            }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); UpdateAgentActionButtons(); return; }
-            UpdateAgentActionButtons();
-            // wasServiceRunning is cleared before removal.
-            SettingsData cleanedSettings = settings; wasServiceRunning = false;
-            RemovalOperationResult result;
-            try { result = await UninstallSelfRemovingInstalledService(cleanedSettings, confirmationNonce); }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); UpdateAgentActionButtons(); return; }
-            // The subscription snapshot and claims are applied before the disconnect.
-            // ignoreAuthFailure is set so the disconnect is not reported as a login failure.
-            if (client != null && client.userinfo != null) { ApplyDisabledSubscriptionSnapshot(Convert.ToUInt64(result.ownerUserId), Convert.ToUInt64(result.ownerSiteAdmin)); ApplyLocalSubscriptionClaims(); ApplyContinuitySubscriptionClaims(); client.sessionCookie = null; client.ignoreAuthFailure = true; client.disconnect(); }
-            cookies = null; authStage = 0; deviceList = null; populated = false; settings = cleanedSettings;
-            // The settings are saved only after the removal has returned successfully.
-            SaveSettings();
-            WriteServiceDiagnostic("Uninstall cleanup completed for account " + (client == null ? "" : client.username));
-            ShowLogin();
-            UpdateAgentActionButtons();
-            if (updateRequired) UpdateLoginUpdateNotice();
-            ShowAlignedMessage(T("حذف سرویس", "Remove Service"), T("عملیات حذف سرویس تکمیل شد.", "Service removal completed."), false);
-        }
     }
 }
