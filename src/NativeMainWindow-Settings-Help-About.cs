@@ -257,7 +257,7 @@ namespace MeshCentralRouter
             updateButton.HorizontalAlignment = HorizontalAlignment.Stretch;
             updateButton.Click += async delegate
             {
-                await CheckForSoftwareUpdates();
+                await CheckForUpdates(false);
             };
             updateStack.Children.Add(updateButton);
             AlignSettingsActionCard(serviceCard, serviceStack);

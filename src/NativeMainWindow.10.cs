@@ -192,8 +192,8 @@ namespace MeshCentralRouter
                 if (result.ContainsKey("requiresSessionSelection") &&
                     Convert.ToBoolean(result["requiresSessionSelection"]))
                 {
-                    List<RemoteSessionChoice> choices = ParseRemoteSessionChoices(result);
-                    RemoteSessionChoice choice = ShowRemoteSessionSelection(choices);
+                    List<AlmetiaInteractiveSession> choices = ParseRemoteSessionChoices(result);
+                    AlmetiaInteractiveSession choice = ShowRemoteSessionSelection(choices);
                     // A null choice means the user closed the picker. The method returns without
                     // contacting the server again, and finally re-enables the trigger.
                     if (choice == null)
@@ -291,10 +291,10 @@ namespace MeshCentralRouter
             await Dispatcher.InvokeAsync(() =>
             {
                 NativeGuestWindow guest = new NativeGuestWindow(
-                    this, nodeId, user, remoteFullName, false, true,
+                    new Uri(Convert.ToString(data["url"])), inviteClientId, remoteFullName, expires, persian, !useCloudServer && trustInvalidLocalCertificate, false) { Title =
                     T("دسترسی موقت · ", "Temporary access · ") +
                     T("وقتی تمام شود به این پنجره برمی‌گردید", "you will return here when it finishes"),
-                    expires);
+                };
                 // Closing the guest window brings the main window back. The caption shown to the
                 // user states this.
                 guest.Closed += delegate { RestoreFromChildWindow(guest); };

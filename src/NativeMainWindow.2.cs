@@ -80,7 +80,7 @@ namespace MeshCentralRouter {
                 useCloudServer = newCloud; if (!newCloud) { localServerUrl = newUrl; trustInvalidLocalCertificate = trustInvalid.IsChecked == true; }
                 // Apply and persist the settings before any restart, so the relaunched process
                 // starts with the new server, language and theme.
-                ApplyActiveServerToEnvironment(); SaveSettings();
+                ApplyActiveServerToEnvironment(); PersistPreferences();
                 if (restart) {
                     // The restart starts a fresh copy of this executable and then shuts the
                     // current application down.
@@ -214,7 +214,7 @@ namespace MeshCentralRouter {
                     if (result == null) throw new InvalidOperationException(T("این کد دستگاه یا رمز یک‌بارمصرف معتبر نیست، یا دسترسی در حال انقضاست. مدیر دستگاه را برای تولید دعوت جدید مطلع کنید.", "This Device ID or one-time code is not valid, or access is about to expire. Ask the device manager to create a new invitation."));
                     return result;
                 });
-                ConnectCookie(auth, false);
+                ConnectCookie(auth);
             } catch (AggregateException ex) { Error((ex.InnerException ?? ex).Message); }
             catch (Exception ex) { Error(ex.Message); }
             finally { busy = false; trigger.IsEnabled = true; trigger.Content = T("اتصال با کد دستگاه", "Connect with Device ID"); }
@@ -250,7 +250,7 @@ namespace MeshCentralRouter {
                     string token = Require(auth, "wstoken");
                     // Close the modal dialog before opening the relay so that the connection is
                     // not started underneath it.
-                    dialog.Close(); ConnectRelay(url, token, nodeName);
+                    dialog.Close(); await ConnectRelay(url, token, nodeName, expiresLocal);
                 } catch (Exception ex) { dialog.Close(); Error(ex.Message); }
             };
             panel.Children.Add(connect); dialog.Content = card; dialog.ShowDialog();
@@ -311,9 +311,9 @@ namespace MeshCentralRouter {
         private void InviteEntryClick(object sender, RoutedEventArgs e) { ShowInviteEntry(); }
         private async void PrimaryClick(object sender, RoutedEventArgs e) {
             if (busy) return;
-            // When the page has content and an invite button exists, the primary action redeems
+            // While the code-entry page is shown, the primary action redeems
             // the invite instead of signing in.
-            if (page.Children.Count > 0 && inviteDeviceConnect != null) {
+            if (inviteDeviceConnect != null && inviteDeviceConnect.IsDescendantOf(page)) {
                 await RedeemInvite(inviteDeviceConnect); return;
             }
             // Read the control values here on the UI thread, because the work below runs on
@@ -328,7 +328,7 @@ namespace MeshCentralRouter {
             try {
                 if (authStage == 3) {
                     string firstName = firstNameBox.Text.Trim(); string lastName = lastNameBox.Text.Trim();
-                    SecureString pass = registrationPasswordBox.SecurePassword.ToSecureString();
+                    storedPassword.Dispose(); storedPassword = registrationPasswordBox.SecurePassword.ToSecureString();
                     string confirm = registrationConfirmBox.SecurePassword.PlainText();
                     if (firstName.Length == 0) throw new InvalidOperationException(T("نام را وارد کنید.", "Enter your first name."));
                     if (lastName.Length == 0) throw new InvalidOperationException(T("نام خانوادگی را وارد کنید.", "Enter your last name."));
@@ -355,15 +355,17 @@ namespace MeshCentralRouter {
                     });
                     ExistingPassword = ""; storedPassword.Dispose(); storedPassword = existingPassword.ToSecureString();
                     RememberSettings();
+                    ConnectCookie(registrationAuth);
                 } else if (authStage > 0) {
                     if (token.Length == 0) throw new InvalidOperationException(T("کد دوعاملی را وارد کنید.", "Enter the two-factor code."));
                     // The domain parameter is sent only for the SMS code stage (1).
                     string auth = await Task.Run(() => Post((authStage == 1 ? "domain=" + Uri.EscapeDataString(LoginDomain) + "&" : "") + "action=tokenlogin&token=" + Uri.EscapeDataString(NormalizeDigits(token))));
+                    if (ContinueSmsSignIn(auth)) return;
                     // Error 5 is reported as too many successful two-factor attempts. Error 2 or a
                     // missing auth cookie means the code was rejected.
                     var error = ExtractLoginError(auth); if (error == 5) throw new InvalidOperationException(T("تعداد تلاش‌های موفق تأیید دوعاملی بیش از حد مجاز است.", "The number of successful two-factor authentication attempts exceeded the limit."));
                     if (error == 2 || ExtractAuthCookie(auth) == null) throw new InvalidOperationException(T("کد احراز هویت نادرست، منقضی یا بلوکه شده است.", "The authentication code is incorrect, expired or blocked."));
-                    ConnectCookie(auth);
+                    ConnectCookie(ExtractAuthCookie(auth));
                 } else if (smsMode) {
                     await Task.Run(() => {
                         var login = Login("action=login&password2=" + Uri.EscapeDataString(TestUser),

@@ -172,6 +172,7 @@ namespace MeshCentralRouter
                 client.disconnect();
             }
 
+            PrepareServerUri();
             UriBuilder builder = new UriBuilder(controlUri);
             // The auth value travels as the only query parameter of the control URI, escaped so
             // cookie characters do not break the URL.
@@ -533,7 +534,7 @@ namespace MeshCentralRouter
             if (!updateCheckedThisSession)
             {
                 updateCheckedThisSession = true;
-                Dispatcher.BeginInvoke(new Action(CheckForUpdates));
+                Dispatcher.BeginInvoke(new Action(() => CheckForUpdates(true)));
             }
         }
 

@@ -270,6 +270,7 @@ namespace MeshCentralRouter {
                     Username = values.ContainsKey("username") ? Convert.ToString(values["username"]) : T("کاربر ویندوز", "Windows user"),
                     Domain = values.ContainsKey("domain") ? Convert.ToString(values["domain"]) : "",
                     Station = values.ContainsKey("station") ? Convert.ToString(values["station"]) : "",
+                    HasAlmetiaAgent = values.ContainsKey("hasAlmetiaAgent") && Convert.ToBoolean(values["hasAlmetiaAgent"]),
                     State = values.ContainsKey("state") ? Convert.ToString(values["state"]) : T("فعال", "Active"),
                     SessionId = values.ContainsKey("displayOrder") ? Convert.ToInt32(values["displayOrder"]) : result.Count
                 });
@@ -383,9 +384,9 @@ namespace MeshCentralRouter {
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.8, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
-            // The fixed 112-pixel last column lines up the header's connection label with the
+            // The fixed 162-pixel last column lines up the header's connection label with the
             // action buttons in each row.
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(162) });
             g.Children.Add(Cell(name, header));
             // Status color is chosen from the displayed text, in either language, rather than from
             // the node.
@@ -400,6 +401,7 @@ namespace MeshCentralRouter {
                 // both layouts.
                 if (persian) { actions.Children.Add(remote); actions.Children.Add(ip); }
                 else { actions.Children.Add(ip); actions.Children.Add(remote); }
+                if ((node.conn & 1) != 0) actions.Children.Add(DeviceInviteButton(node));
                 Grid.SetColumn(actions,4); g.Children.Add(actions);
             } else {
                 var conn = Cell(T("اتصال", "Connection"), true); Grid.SetColumn(conn,4); g.Children.Add(conn);

@@ -292,7 +292,7 @@ namespace MeshCentralRouter
             try { UpdateStatus(T("ریموت مستقیم فعال شد؛ اتصال RDP را از روی ", "Direct desktop active; RDP can connect on ") + address); } catch { }
         }
 
-        private void ShowAlignedMessage(string caption, string message, bool warning) { CreateAlignedMessage(caption, message, warning).ShowDialog(); }
+        private void ShowAlignedMessage(string caption, string message, bool warning = true, bool autoClose = false) { Window dialog = CreateAlignedMessage(caption, message, warning); if (autoClose) CloseAfter(dialog, AlignedMessageAutoClose); dialog.ShowDialog(); }
         private Window CreateAlignedMessage(string caption, string message, bool warning)
         {
             // The dialog centers on this window only once it is loaded. Before that, setting an
@@ -504,7 +504,7 @@ namespace MeshCentralRouter
                 UpdateAgentActionButtons();
                 // After install the session cookie is handed over again and the host flag cleared,
                 // so the device is preset against the new service.
-                if (client != null && cookies != null) { client.sessionCookie = cookies.sessionid; automaticServiceHostUpdated = false; PresetDevice(); }
+                if (client != null && cookies != null) { client.sessionCookie = cookies.GetCookies(GetHttpBase())["sessionid"]?.Value ?? client.sessionCookie; automaticServiceHostUpdated = false; PresetDevice(); }
                 return;
             }
             if (!await EnsureSubscriptionForLifecycle(true)) return;

@@ -28,7 +28,7 @@ namespace MeshCentralRouter
             if (otherConnect.Length != 32) { MessageBox.Show(T("کد اتصال باید 32 نویسه باشد.", "The connection code must be 32 characters.")); return; }
             Mouse.OverrideCursor = Cursors.Wait;
             // The finally block restores the cursor even when redeeming throws.
-            try { await RedeemDeviceAccess(otherConnect); }
+            try { await RedeemDeviceAccess(sender as Button); }
             finally { Mouse.OverrideCursor = null; }
         }
         private async void OnManageOwnDeviceClick(object sender, RoutedEventArgs e)

@@ -238,6 +238,9 @@ namespace MeshCentralRouter
             // The login page is built before the tray icon exists, so nothing in the first
             // ShowLogin can rely on trayIcon.
             ShowLogin();
+            // The server's capabilities (SMS, personnel code) are asked once the window shows; the
+            // sign-in page is rebuilt with them only while it is still the page shown.
+            Loaded += async delegate { await RefreshLoginCapabilities(false); if (primaryButton.IsDescendantOf(page)) ShowLogin(); };
 
             // The tray icon starts hidden. The double-click handler hides it again once the window
             // is restored.

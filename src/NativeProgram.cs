@@ -24,7 +24,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 namespace MeshCentralRouter
 {
-    internal static class NativeProgram
+    internal static partial class NativeProgram
     {
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool SetDllDirectory(string lpPathName);
@@ -35,6 +35,7 @@ namespace MeshCentralRouter
             // Registered before any WebView2 type is touched; the WebView2 assemblies are embedded
             // and can only be found through this handler.
             AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
+            if (RunHelperCommand(Environment.GetCommandLineArgs())) return;
             PrepareRuntime();
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
@@ -210,6 +211,7 @@ namespace MeshCentralRouter
     {
         public int SessionId;
         public bool ConsoleLogin;
+        public bool HasAlmetiaAgent;
         public string Token;
         public string ChoiceId;
         public string Username;

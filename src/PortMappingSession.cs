@@ -1,6 +1,6 @@
 namespace MeshCentralRouter
 {
-    internal sealed class PortMappingSession
+    internal sealed partial class PortMappingSession
     {
         public string Name;
         public NodeClass Node;
