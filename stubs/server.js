@@ -22,7 +22,6 @@ const invites = new Map();      // publicid -> { nodeid, code, expireTime }
 const groups = new Map();       // meshid of a temporary session group -> { lease, machine, windowsUser, sessionId }
 
 function findNode(nodeid) { return data.nodes.find((n) => n.nodeid === nodeid) || null; }
-function findMesh(meshid) { return data.meshes.find((m) => m.meshid === meshid) || null; }
 function publicNode(n) { const c = Object.assign({}, n); delete c.sessions; delete c.service; delete c.access; return c; }
 function token(bytes) { return crypto.randomBytes(bytes).toString('hex'); }
 function newCode(digits) { let s = ''; for (let i = 0; i < digits; i++) s += crypto.randomInt(10); return s; }
