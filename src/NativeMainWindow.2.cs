@@ -379,7 +379,7 @@ namespace MeshCentralRouter {
                         if (ExtractLoginMode(login) != 7) throw new InvalidOperationException(T("ارسال کد تأیید پیامکی انجام نشد. شماره همراه یا وضعیت حساب را بررسی کنید.", "The SMS verification code could not be sent. Check the mobile number and account status."));
                     });
                     // Move to the SMS code stage. The finally block re-enables the button as well.
-                    authStage = 1; primaryButton.IsEnabled = true;
+                    authStage = 1; primaryButton.IsEnabled = true; UpdateLoginState();
                 } else {
                     await PasswordLogin(identifier, password, token);
                 }

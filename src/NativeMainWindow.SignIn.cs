@@ -135,7 +135,7 @@ namespace MeshCentralRouter
         // Posts a form (text or fields) and returns the JSON reply.
         private Task<Dictionary<string, object>> JosonAsync(string form)
         {
-            return Task.Run(() => Unwrap(Post(form)));
+            return Task.Run<Dictionary<string, object>>(() => Unwrap(Post(form)));
         }
 
         private Task<Dictionary<string, object>> JosonAsync(Dictionary<string, object> fields)
@@ -147,14 +147,26 @@ namespace MeshCentralRouter
         }
 
         // A JSON object (or its text) from the server; its "error", or a "result" other than "ok", is thrown.
-        private Dictionary<string, object> Unwrap(object reply)
+        // A value it does not carry reads as null (PrimaryClick: a missing "min" counts as 0).
+        private ReplyData Unwrap(object reply)
         {
             Dictionary<string, object> data = reply as Dictionary<string, object> ?? ReplyObject(reply as string);
             if (data == null) throw new InvalidOperationException(T("پاسخ سرور معتبر نیست.", "The server reply is not valid."));
             string error = ReplyText(data, "error");
             if (string.IsNullOrEmpty(error) && data.ContainsKey("result") && ReplyText(data, "result") != "ok") error = ReplyText(data, "result");
             if (!string.IsNullOrEmpty(error)) throw new InvalidOperationException(error);
-            return data;
+            return new ReplyData(data);
+        }
+
+        private sealed class ReplyData : Dictionary<string, object>
+        {
+            public ReplyData(IDictionary<string, object> data) : base(data) { }
+
+            public new object this[string name]
+            {
+                get { object value; return TryGetValue(name, out value) ? value : null; }
+                set { base[name] = value; }
+            }
         }
 
         // The first of the named values that the reply carries; a reply with none of them is an error.

@@ -77,7 +77,7 @@ const handlers = {
     const node = requireNode(cmd);
     if (!online(node)) fail('Unable to route');
     return { nodeid: node.nodeid, sessions: (node.sessions || []).map((s, i) => ({
-      choiceId: sessionToken(node, s).slice(0, 16), username: s.Username, domain: s.Domain, station: s.StationName, state: s.State, displayOrder: i })) };
+      choiceId: sessionToken(node, s).slice(0, 16), username: s.Username, domain: s.Domain, station: s.StationName, state: s.State, hasAlmetiaAgent: !!s.HasAlmetiaAgent, displayOrder: i })) };
   },
   getremotessinfo: () => {
     const node = currentNode(); const service = node.service || {};
@@ -90,13 +90,15 @@ const handlers = {
   },
   beginAlmetiaSessionGroup: (cmd) => {
     if (!cmd.machine) fail('Missing machine');
-    const meshid = 'mesh//session-' + token(6);
+    // The id is base64 (without '+' or '/'), and the settings name it in hex, as the client checks (AgentPackage.SameMeshId).
+    let raw; do { raw = crypto.randomBytes(9); } while (/[+/]/.test(raw.toString('base64')));
+    const meshid = 'mesh//' + raw.toString('base64');
     const mesh = { meshid, name: 'Session ' + cmd.machine + ' ' + (cmd.windowsUser || ''), type: 2 };
     const lease = token(16);
     data.meshes.push(mesh);
     groups.set(meshid, { lease, machine: cmd.machine, windowsUser: cmd.windowsUser, sessionId: cmd.sessionId });
     broadcast({ action: 'meshes', meshes: data.meshes });
-    const msh = 'MeshName=' + mesh.name + '\r\nMeshType=2\r\nMeshID=0x' + meshid.slice(meshid.lastIndexOf('/') + 1).replace('session-', '').toUpperCase() +
+    const msh = 'MeshName=' + mesh.name + '\r\nMeshType=2\r\nMeshID=0x' + raw.toString('hex').toUpperCase() +
       '\r\nServerID=' + crypto.createHash('sha384').update('stand-in ' + server.address().port).digest('hex').toUpperCase() +
       '\r\nMeshServer=ws://127.0.0.1:' + server.address().port + '/agent.ashx\r\n';
     return { meshid, name: mesh.name, token: lease, msh };
