@@ -304,6 +304,12 @@ namespace MeshCentralRouter
                 }
             };
             installColumn.Children.Add(fullTemporaryAccessButton);
+            // Stops a temporary agent or starts and stops the installed service (ToggleInstalledService).
+            var serviceToggleButton = SmallTextButton(T("توقف یا اجرای ریموتو", "Stop or Start Almetia"));
+            serviceToggleButton.Margin = new Thickness(0, 6, 0, 0);
+            serviceToggleButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+            serviceToggleButton.Click += OnHomeServiceToggleClick;
+            installColumn.Children.Add(serviceToggleButton);
             Grid.SetColumn(installColumn, 0);
             serviceLayout.Children.Add(installColumn);
 
