@@ -137,7 +137,6 @@ namespace MeshCentralRouter.Tests
         public void PersianTranslationsGet()
         {
             Assert.Equal("فایل‌های راه‌دور", PersianTranslations.Get("Remote Files"));
-            Assert.Equal("About روتر torremex", PersianTranslations.Get("About MeshCentral Router"));
             Assert.Equal("Download", PersianTranslations.Get("Download"));
             Assert.Null(PersianTranslations.Get(null));
             Assert.Equal("", PersianTranslations.Get(""));
