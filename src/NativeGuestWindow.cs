@@ -742,7 +742,7 @@ return JSON.stringify({cookie:authCookie,path:decodeURIComponent(domainUrl)});
         /// <summary>
         /// Parses a "#RRGGBB" string into a brush. An invalid string throws.
         /// </summary>
-        private static SolidColorBrush GuestBrush(string hex)
+        internal static SolidColorBrush GuestBrush(string hex)
         {
             return (SolidColorBrush)new BrushConverter().ConvertFromString(hex);
         }

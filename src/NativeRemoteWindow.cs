@@ -50,14 +50,14 @@ namespace MeshCentralRouter
             MinHeight = 560;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ResizeMode = ResizeMode.CanResizeWithGrip;
-            Background = Hex("#020B15");
+            Background = NativeGuestWindow.GuestBrush("#020B15");
             FontFamily = NativeProgram.Vazir;
             FlowDirection = persian ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
             try { Icon = BitmapFrame.Create(new Uri(Assembly.GetExecutingAssembly().Location)); } catch { }
 
-            var toolbar = new WrapPanel { Background = Hex("#EAF4FC"), FlowDirection = FlowDirection.RightToLeft, MinHeight = 48 };
+            var toolbar = new WrapPanel { Background = NativeGuestWindow.GuestBrush("#EAF4FC"), FlowDirection = FlowDirection.RightToLeft, MinHeight = 48 };
             var disconnect = Tool(toolbar, "\uE8BB", T("قطع اتصال", "Disconnect"), async b => { await Run("if(window.connectDesktop)connectDesktop(null,0);"); Close(); });
-            disconnect.Background = Hex("#FDE9EC"); disconnect.Foreground = Hex("#B62840"); disconnect.BorderBrush = Hex("#F09AAA");
+            disconnect.Background = NativeGuestWindow.GuestBrush("#FDE9EC"); disconnect.Foreground = NativeGuestWindow.GuestBrush("#B62840"); disconnect.BorderBrush = NativeGuestWindow.GuestBrush("#F09AAA");
             Tool(toolbar, "\uE8B1", T("صفحه\u200Cکلید", "Keyboard"), b => Run("if(window.showDeskType)showDeskType();"));
             Tool(toolbar, "\uE765", "Ctrl+Alt+Del", b => Require("window.__almetiaSendSas()"));
             Tool(toolbar, "\uE782", T("کلیدهای سیستمی", "System keys"), b => { SystemKeys(b); return Task.FromResult(0); });
@@ -140,7 +140,7 @@ namespace MeshCentralRouter
         private Button Tool(Panel toolbar, string glyph, string tooltip, Func<Button, Task> click)
         {
             var button = new Button { Content = AlmetiaUiAssets.Icon(glyph, 25, true), ToolTip = tooltip, Width = 43, Height = 38, Margin = new Thickness(3, 5, 3, 5),
-                Background = Brushes.White, Foreground = Hex("#185681"), BorderBrush = Hex("#91BCE0"), BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
+                Background = Brushes.White, Foreground = NativeGuestWindow.GuestBrush("#185681"), BorderBrush = NativeGuestWindow.GuestBrush("#91BCE0"), BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
             button.Click += async delegate { try { await click(button); } catch (Exception ex) { Error(ex.Message); } };
             toolbar.Children.Add(button);
             return button;
@@ -208,6 +208,5 @@ namespace MeshCentralRouter
 
         private void Error(string text) { NativeProgram.SystemMessage(this, text, "Almetia", MessageBoxButton.OK, MessageBoxImage.Information, persian); }
 
-        private static SolidColorBrush Hex(string hex) { return (SolidColorBrush)new BrushConverter().ConvertFromString(hex); }
     }
 }
