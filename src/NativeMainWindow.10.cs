@@ -68,7 +68,7 @@ namespace MeshCentralRouter
                     homeLocalAccessExpiry.Foreground = NativeMainWindow.Brush("#157CA8");
                 }
                 List<AlmetiaInteractiveSession> sessions =
-                    await RefreshHomeInteractiveSessions(localNode);
+                    await DiscoverAgentSessions(localNode);
                 if (sessions == null || sessions.Count == 0)
                 {
                     // This path returns before the busy flag is cleared by the post-response code,

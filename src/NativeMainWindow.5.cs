@@ -184,7 +184,7 @@ namespace MeshCentralRouter {
                     homeLastAccessPoll = DateTime.Now;
                     Dispatcher.BeginInvoke(new Action(async () => {
                         try {
-                            var status = await PostDeviceAccess("status", new Dictionary<string, string>());
+                            var status = await PostDeviceAccess("api/almetia/device-access/status", new Dictionary<string, string>());
                             if (status.ContainsKey("approvalPending") && Convert.ToBoolean(status["approvalPending"])) await RefreshHomeDeviceAccess(false);
                         } catch { }
                     }));
@@ -197,7 +197,7 @@ namespace MeshCentralRouter {
                 homeLastAccessPoll = DateTime.Now;
                 Dispatcher.BeginInvoke(new Action(async () => {
                     try {
-                        var status = await PostDeviceAccess("status", new Dictionary<string, string>());
+                        var status = await PostDeviceAccess("api/almetia/device-access/status", new Dictionary<string, string>());
                         if (status.ContainsKey("approvalPending") && Convert.ToBoolean(status["approvalPending"])) await RefreshHomeDeviceAccess(false);
                     } catch { }
                 }));

@@ -16,7 +16,13 @@ namespace MeshCentralRouter
         // The target of the last home Connect, as "device-token:<device ID>".
         private string _currentDeviceIp;
 
-        private Task RotateMyAccessCode() { return RefreshHomeDeviceAccess(true); }
+        // Throws with the expiry line's text when no new code came back.
+        private async Task RotateMyAccessCode()
+        {
+            DateTime previous = homeAccessExpires;
+            await RefreshHomeDeviceAccess(true);
+            if (homeAccessExpires == previous || homeAccessExpires <= DateTime.Now) throw new InvalidOperationException(homeLocalAccessExpiry.Text);
+        }
 
         private Task RefreshHomeLocalAccess() { return RefreshHomeDeviceAccess(false); }
 
