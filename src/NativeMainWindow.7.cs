@@ -495,13 +495,22 @@ namespace MeshCentralRouter
         private async System.Threading.Tasks.Task ToggleInstalledService()
         {
             if (updateRequired) { ShowRequiredUpdateNotice(); return; }
-            if (TemporaryAgentIsRunning()) { await StopTemporaryAgentForServiceInstall(); UpdateAgentActionButtons(false); return; }
+            if (TemporaryAgentIsRunning())
+            {
+                try { await StopTemporaryAgentForServiceInstall(); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); }
+                UpdateAgentActionButtons(false);
+                UpdateHomeLocalServiceState();
+                return;
+            }
             if (!IsServiceInstalled())
             {
                 ShowAlignedMessage(T("نصب سرویس ریموتو", "Install Almetia Service"), T("اگر سرویس ریموتو نصب نباشد، یک فرایند نصب پایدار و کاملاً خودکار آغاز می‌شود تا اتصال‌های دور این دستگاه و مسیرهای ریموتو مدیریت‌شده از این حساب فعال شوند. وقتی سرویس نصب باشد، لازم نیست این برنامه دائماً در پیش‌زمینه باز بماند.", "If the Almetia service is not installed, a fully automatic persistent installation will start so that remote access to this computer and managed Almetia connections from this account can become available. After installation, this application does not need to remain permanently in the foreground."), false);
                 if (!await EnsureSubscriptionForLifecycle(true)) return;
-                await InstallService();
+                try { await InstallService(); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); }
                 UpdateAgentActionButtons();
+                UpdateHomeLocalServiceState();
                 // After install the session cookie is handed over again and the host flag cleared,
                 // so the device is preset against the new service.
                 if (client != null && cookies != null) { client.sessionCookie = cookies.GetCookies(GetHttpBase())["sessionid"]?.Value ?? client.sessionCookie; automaticServiceHostUpdated = false; PresetDevice(); }
@@ -517,6 +526,7 @@ namespace MeshCentralRouter
             try { StartStopInstalledService(); wasServiceRunning = false; }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); }
             UpdateAgentActionButtons();
+            UpdateHomeLocalServiceState();
         }
 
         /// <summary>

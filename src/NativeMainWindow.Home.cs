@@ -1,4 +1,4 @@
-// Home page members of the main window: own-device codes, the Connect button's device-access path, home connect cards, host sessions start and the devices row's invitation button.
+// Home page members of the main window: own-device codes, the Connect button's device-access path, home connect cards and the devices row's invitation button.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -27,8 +27,8 @@ namespace MeshCentralRouter
         private Task RefreshHomeLocalAccess() { return RefreshHomeDeviceAccess(false); }
 
         /// <summary>
-        /// Poll calls this once the groups are in: it starts the host sessions window, asks for the
-        /// temporary session group the home codes need, then opens the home page.
+        /// Poll calls this once the groups are in: it asks for the temporary session group the home
+        /// codes need, then opens the home page.
         /// </summary>
         private async void PrepareHomeAfterLogin()
         {
@@ -36,11 +36,6 @@ namespace MeshCentralRouter
             preparingHomeAfterLogin = true;
             try
             {
-                if (hostSessions == null)
-                {
-                    hostSessions = new NativeHostSessions(() => persian);
-                    hostSessions.Start();
-                }
                 // On failure RefreshHomeDeviceAccess shows that the temporary group is not ready.
                 try { await EnsureTemporarySessionGroup(); }
                 catch (Exception ex) { WriteServiceDiagnostic("Temporary session group not ready: " + ex.Message); }

@@ -235,6 +235,9 @@ namespace MeshCentralRouter
             // The poll timer is set up here but not started in the constructor.
             timer.Interval = TimeSpan.FromMilliseconds(300);
             timer.Tick += Poll;
+            // The sessions connected to this computer are read from the local agent, signed in or not.
+            hostSessions = new NativeHostSessions(() => persian);
+            hostSessions.Start();
             // The login page is built before the tray icon exists, so nothing in the first
             // ShowLogin can rely on trayIcon.
             ShowLogin();
