@@ -319,6 +319,7 @@ namespace MeshCentralRouter {
             // Read the control values here on the UI thread, because the work below runs on
             // background threads.
             string identifier = authStage == 0 ? NormalizeIdentifier(mobileBox.Text) : "";
+            if (authStage == 0) currentIdentifier = identifier;
             string password = authStage == 0 ? passwordBox.SecurePassword.ToSecureString().PlainText() : "";
             string token = authStage > 0 ? tokenBox.Text.Trim() : "";
             busy = true; primaryButton.IsEnabled = false; status.Foreground = Brush("#2B6E9F");

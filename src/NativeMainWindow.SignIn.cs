@@ -247,7 +247,7 @@ namespace MeshCentralRouter
         // The digits of a device ID or one-time code, without the separators typed with them.
         private static string NormalizeCode(string text)
         {
-            return System.Text.RegularExpressions.Regex.Replace(NormalizeDigits(text), "[^0-9]", "");
+            return RemoteAccessDeviceId.SafeNormalize(text);
         }
 
         // Keeps the name entered at registration as the account's name until the server's user

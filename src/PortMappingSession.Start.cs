@@ -37,9 +37,9 @@ namespace MeshCentralRouter
 
         public void Start()
         {
-            if (!verifyCertificate && !TrustSelectedServer) throw new InvalidOperationException(Text("گواهی سرور تأیید نشده است؛ نگاشت فقط برای سرور مورد اعتماد باز می\u200Cشود.", "The server's certificate is not verified; a mapping is opened only for a trusted server."));
+            if (!verifyCertificate && !TrustSelectedServer) throw new InvalidOperationException(T("گواهی سرور تأیید نشده است؛ نگاشت فقط برای سرور مورد اعتماد باز می\u200Cشود.", "The server's certificate is not verified; a mapping is opened only for a trusted server."));
             try { Mapper = new MeshMapper(client, NodeId, RemotePort, RemoteAddress, BindAddress, requestedLocalPort, RelayResult); }
-            catch (SocketException ex) { throw new InvalidOperationException(Text("پورت محلی " + requestedLocalPort + " در دسترس نیست: ", "Local port " + requestedLocalPort + " is not available: ") + ex.Message, ex); }
+            catch (SocketException ex) { throw new InvalidOperationException(T("پورت محلی " + requestedLocalPort + " در دسترس نیست: ", "Local port " + requestedLocalPort + " is not available: ") + ex.Message, ex); }
             MeshMapper mapper = Mapper;
             // A full start opens the first relay now, so the route is being set up before the first local connection.
             if (!PrepareOnly) Task.Run(async () => { try { using (ClientWebSocket ws = await mapper.OpenRelayAsync(CancellationToken.None)) ws.Abort(); } catch (Exception) { } });
@@ -52,16 +52,16 @@ namespace MeshCentralRouter
         public async Task WaitForConnectionAsync(int timeout)
         {
             if (await Task.WhenAny(firstRelay.Task, Task.Delay(timeout)).ConfigureAwait(false) != firstRelay.Task)
-                throw new TimeoutException(Text("مسیر دستگاه در زمان مقرر برقرار نشد.", "The route to the device was not set up in time."));
+                throw new TimeoutException(T("مسیر دستگاه در زمان مقرر برقرار نشد.", "The route to the device was not set up in time."));
             await firstRelay.Task.ConfigureAwait(false);
         }
 
         private void RelayResult(Exception failure)
         {
             if (failure == null) firstRelay.TrySetResult(true);
-            else firstRelay.TrySetException(new InvalidOperationException(Text("سرور مسیر دستگاه را نپذیرفت: ", "The server refused the route to the device: ") + (failure.InnerException ?? failure).Message, failure));
+            else firstRelay.TrySetException(new InvalidOperationException(T("سرور مسیر دستگاه را نپذیرفت: ", "The server refused the route to the device: ") + (failure.InnerException ?? failure).Message, failure));
         }
 
-        private string Text(string fa, string en) { return (guidanceFlags & PersianTexts) != 0 ? fa : en; }
+        private string T(string fa, string en) { return (guidanceFlags & PersianTexts) != 0 ? fa : en; }
     }
 }

@@ -22,7 +22,7 @@ const invites = new Map();      // publicid -> { nodeid, code, expireTime }
 const groups = new Map();       // meshid of a temporary session group -> { lease, machine, windowsUser, sessionId }
 
 function findNode(nodeid) { return data.nodes.find((n) => n.nodeid === nodeid) || null; }
-function publicNode(n) { const c = Object.assign({}, n); delete c.sessions; delete c.service; delete c.access; return c; }
+function publicNode(n) { const c = Object.assign({}, n); delete c.sessions; delete c.access; return c; }
 function token(bytes) { return crypto.randomBytes(bytes).toString('hex'); }
 function newCode(digits) { let s = ''; for (let i = 0; i < digits; i++) s += crypto.randomInt(10); return s; }
 function broadcast(obj) { const text = JSON.stringify(obj); for (const ws of controls) if (ws.readyState === 1) ws.send(text); }
@@ -30,7 +30,6 @@ function fail(text) { throw new Error(text); }
 function requireNode(cmd) { return findNode(cmd.nodeid) || fail('Access denied'); }
 function online(n) { return (Number(n.conn) & 1) !== 0; }
 function sessionToken(n, s) { return crypto.createHash('sha256').update(data.auth + '|' + n.nodeid + '|' + s.SessionId).digest('hex'); }
-function currentNode() { return findNode(data.currentnode) || fail('No current device'); }
 
 // The node's device access: its 9-digit device ID (devid) and a 6-digit one-time code, replaced when rotated or expired.
 function deviceAccess(node, rotate) {
@@ -78,15 +77,6 @@ const handlers = {
     if (!online(node)) fail('Unable to route');
     return { nodeid: node.nodeid, sessions: (node.sessions || []).map((s, i) => ({
       choiceId: sessionToken(node, s).slice(0, 16), username: s.Username, domain: s.Domain, station: s.StationName, state: s.State, hasAlmetiaAgent: !!s.HasAlmetiaAgent, displayOrder: i })) };
-  },
-  getremotessinfo: () => {
-    const node = currentNode(); const service = node.service || {};
-    return { nodeid: node.nodeid, installed: !!service.installed, online: !!service.installed && !!service.online && online(node) };
-  },
-  getremotessroute: () => {
-    const node = currentNode(); const service = node.service || {};
-    if (!service.installed || !service.port) fail('No route');
-    return { nodeid: node.nodeid, host: node.host, port: service.port, route: Buffer.from(node.nodeid).toString('base64') };
   },
   beginAlmetiaSessionGroup: (cmd) => {
     if (!cmd.machine) fail('Missing machine');
@@ -168,8 +158,9 @@ server.on('upgrade', (req, socket, head) => {
       ws.send(JSON.stringify({ action: 'session', currentnode: data.currentnode || null, embeddedconsole: !!data.embeddedConsole, logincookie: login }));
     });
   } else if (url.pathname === '/meshrelay.ashx') {
-    if (!findNode(params.get('nodeid'))) return refuse(socket, 404, 'Not Found');
     const files = params.get('p') === '5';
+    // A file relay without a nodeid is the guest session's device (the --files folder); a nodeid given must be known.
+    if ((!files || params.has('nodeid')) && !findNode(params.get('nodeid'))) return refuse(socket, 404, 'Not Found');
     if (!files && !params.get('tcpport')) return refuse(socket, 400, 'Bad Request');
     let relay;
     try { relay = require(files ? './relay-files' : './relay-tcp'); } catch (e) { return refuse(socket, 501, 'Not Implemented'); }

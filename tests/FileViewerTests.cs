@@ -27,7 +27,7 @@ namespace MeshCentralRouter.Tests
                 File.WriteAllText(Path.Combine(Folder, "docs", "note.txt"), "hello");
                 server = StandInServer.Start(Folder);
                 var client = new MeshCentralServer { wsurl = new Uri("ws://127.0.0.1:" + server.Port + "/control.ashx"), authCookie = server.Token };
-                var node = new NodeClass { nodeid = server.NodeId, name = "OFFICE-PC1", agentid = 4 };
+                var node = new NodeClass { name = "OFFICE-PC1", agentid = 4 };
                 var shown = new ManualResetEventSlim();
                 Exception failure = null;
                 var thread = new Thread(() => { try { Form = new FileViewer(client, node, true); Form.Shown += delegate { shown.Set(); }; Application.Run(Form); } catch (Exception e) { failure = e; shown.Set(); } });
@@ -124,7 +124,7 @@ namespace MeshCentralRouter.Tests
                 var client = new MeshCentralServer { wsurl = new Uri("ws://127.0.0.1:" + server.Port + "/control.ashx"), authCookie = "wrong" };
                 CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("fa-IR");
-                var form = new FileViewer(client, new NodeClass { nodeid = server.NodeId }, false);
+                var form = new FileViewer(client, new NodeClass { name = "OFFICE-PC1", agentid = 4 }, false);
                 Thread.CurrentThread.CurrentUICulture = culture;
                 Assert.Equal(RightToLeft.Yes, form.RightToLeft);
                 form.MenuItemConnect_Click(null, EventArgs.Empty);
