@@ -51,6 +51,8 @@ namespace MeshCentralRouter
                 if (input == null) return null;
                 var bitmap = new BitmapImage();
                 bitmap.BeginInit();
+                // OnLoad reads the whole image before the stream is disposed at the end of the
+                // using block; Freeze lets the image be shared across threads.
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 bitmap.StreamSource = input;
                 bitmap.EndInit();

@@ -109,32 +109,12 @@ namespace MeshCentralRouter
 
         internal static ImageSource Logo()
         {
-            using (var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("AlmetiaWin.Logo"))
-            {
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                // OnLoad reads the whole image before the stream is disposed at the end of the
-                // using block; Freeze lets the image be shared across threads.
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = input;
-                bitmap.EndInit();
-                bitmap.Freeze();
-                return bitmap;
-            }
+            return AlmetiaUiAssets.Source("Logo");
         }
 
         internal static ImageSource ProductIcon()
         {
-            using (var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("AlmetiaWin.ProductIcon"))
-            {
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.StreamSource = input;
-                bitmap.EndInit();
-                bitmap.Freeze();
-                return bitmap;
-            }
+            return AlmetiaUiAssets.Source("ProductIcon");
         }
 
         internal static FontFamily Vazir = new FontFamily("Segoe UI");
