@@ -473,7 +473,7 @@ namespace MeshCentralRouter {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                     try {
-                        IntPtr serviceHandle = OpenService(scm, "Mesh Agent", SERVICE_ALL_ACCESS);
+                        IntPtr serviceHandle = OpenService(scm, InstalledServiceName(), SERVICE_ALL_ACCESS);
                         if (serviceHandle == IntPtr.Zero) {
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
