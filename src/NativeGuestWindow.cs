@@ -86,8 +86,8 @@ namespace MeshCentralRouter
             Background = GuestBrush("#020B15");
             FontFamily = NativeProgram.Vazir;
             FlowDirection = persian ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-            // The icon comes from the running executable. A failure leaves the default icon.
-            try { Icon = BitmapFrame.Create(new Uri(Assembly.GetExecutingAssembly().Location)); } catch { }
+            // The icon is the embedded product icon. A failure leaves the default icon.
+            try { Icon = NativeProgram.ProductIcon(); } catch { }
 
             Grid page = new Grid();
             page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

@@ -118,9 +118,11 @@ internal sealed class NativeHostSessions : IDisposable {
             // Keying the cache on image path plus creation time means a reused process id with a
             // new process or a different executable misses the cache and is verified again.
             string key=path+"|"+created;string cached;
-            if(trustedProcesses.TryGetValue(pid,out cached)&&cached==key)return true;
+            // Polls, disconnects and consent answers call this on worker threads at once, so the
+            // cache is only read and written under its lock.
+            lock(trustedProcesses){if(trustedProcesses.TryGetValue(pid,out cached)&&cached==key)return true;}
             if(!NativeMainWindow.VerifyAgentPublisher(path.ToString()))return false;
-            trustedProcesses[pid]=key;return true;
+            lock(trustedProcesses){trustedProcesses[pid]=key;}return true;
         }finally{CloseHandle(process);}
     }
     private void EnsureWindow(){ if(window!=null)return;
@@ -169,12 +171,13 @@ internal sealed class NativeHostSessions : IDisposable {
         if(!window.IsVisible)window.Show();
     }
     private async System.Threading.Tasks.Task Disconnect(HostSession[] sessions,bool allSessions){
-        // Disconnecting is refused while a poll is running; Disconnect then holds busy itself, so
-        // polls are skipped until it finishes.
+        // Disconnecting is refused while a poll is running; Disconnect then holds busy itself from
+        // the confirmation on, so polls are skipped until it finishes.
         if(busy||disposed||sessions.Length==0)return;
+        busy=true;
         if(NativeProgram.SystemMessage(window,T("نشست انتخاب\u200Cشده و انتقال فایل وابسته به آن قطع شود؟","Disconnect the selected session(s) and their file transfers?"),
-                "Almetia",MessageBoxButton.YesNo,MessageBoxImage.Question,persian())!=MessageBoxResult.Yes)return;
-        busy=true;all.IsEnabled=false;
+                "Almetia",MessageBoxButton.YesNo,MessageBoxImage.Question,persian())!=MessageBoxResult.Yes){busy=false;return;}
+        all.IsEnabled=false;
         try{await System.Threading.Tasks.Task.Run(delegate{
             foreach(HostSession s in sessions){
                 Dictionary<string,object> response=Request(s.Pipe,new Dictionary<string,object>{{"cmd","almetiaHostDisconnect"},{"id",s.Id}});

@@ -181,13 +181,15 @@ namespace MeshCentralRouter
             savePreferences.HorizontalAlignment = HorizontalAlignment.Stretch;
             savePreferences.Click += delegate
             {
-                cloud.IsChecked = true;
                 bool ignoredServerAddress;
-                useCloudServer = ServerConnection.Normalize("cloud", null, out ignoredServerAddress) == ServerConnection.Cloud;
-                localServerUrl = ServerConnection.DefaultLocal;
-                trustInvalidLocalCertificate = false;
+                string newUrl = address.Text.Trim().TrimEnd('/');
+                useCloudServer = ServerConnection.Normalize(local.IsChecked == true ? ServerConnection.Local : ServerConnection.Cloud, newUrl, out ignoredServerAddress) == ServerConnection.Cloud;
+                // As in the sign-in settings dialog, the address and trust flag are kept only for
+                // a local server; choosing the cloud keeps the previous local address.
+                if (!useCloudServer) { localServerUrl = newUrl; trustInvalidLocalCertificate = trustInvalid.IsChecked == true; }
                 bool usePersian = language.SelectedIndex == 0;
                 DarkMode = theme.SelectedIndex == 1;
+                ApplyActiveServerToEnvironment(); PersistPreferences();
                 // SetLanguage stores the language and rebuilds the settings page, so this must run
                 // after DarkMode is set for the rebuilt page to pick up the theme.
                 SetLanguage(usePersian);

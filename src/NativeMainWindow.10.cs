@@ -153,7 +153,7 @@ namespace MeshCentralRouter
 
         private async void RotateHomeDeviceAccess()
         {
-            await RefreshHomeDeviceAccess(false);
+            await RefreshHomeDeviceAccess(true);
         }
 
         private async Task ConnectUsingPartnerCode(Button trigger, TextBox deviceInput,

@@ -71,7 +71,8 @@ namespace MeshCentralRouter {
         }
 
         private async void RequestServiceUninstall() {
-            await UninstallInstalledService();
+            try { await UninstallInstalledService(); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 
         private async Task UninstallInstalledService() {
@@ -143,10 +144,11 @@ namespace MeshCentralRouter {
                 ShowAlignedMessage(T("انتخاب دستگاه", "Select a device"), T("ابتدا گروه و دستگاه آنلاین مورد نظر را انتخاب کنید.", "Select an online destination group and device first."), false);
                 return;
             }
+            PortMappingSession session = null;
             try {
                 // The remote port is 3389, the standard RDP port, and local port 0 lets the
                 // mapping choose a free local port, which is read back from session.LocalPort.
-                PortMappingSession session = PortMappingWindow.CreateSession(client, controlUri, node, "RDP", 1, 3389, "127.0.0.1", 0, true);
+                session = PortMappingWindow.CreateSession(client, controlUri, node, "RDP", 1, 3389, "127.0.0.1", 0, true);
                 activeMappings.Add(session);
                 // The probe runs off the UI thread for up to 7000 ms, so mstsc is started only
                 // after the tunnel has answered as an RDP endpoint.
@@ -170,6 +172,8 @@ namespace MeshCentralRouter {
                     });
                 });
             } catch (Exception ex) {
+                // A mapping that is still listed (mstsc did not start) is stopped with the failure.
+                if (session != null && activeMappings.Remove(session)) session.Stop();
                 ShowAlignedMessage(T("عدم برقراری ریموت", "Remote connection failed"), ex.Message + "\n\n" + T("برای برقراری ارتباط ریموت به دستگاه مقصد باید قابلیت Remote Desktop در سیستم مقصد فعال باشد و نام کاربری مورد استفاده، اجازه برقراری نشست از راه دور را داشته باشد.", "Remote Desktop must be enabled on the destination and the user account must have permission to establish a remote session."), true);
             }
         }

@@ -137,7 +137,7 @@ namespace MeshCentralRouter {
                         // A limited session's work folder is remembered only when upgrading to
                         // full or installed access. The old folder is deleted once the new mode is
                         // confirmed running.
-                        string limitedWorkBeforeUpgrade = fullTemporary ? null : (this.TemporaryAgentIsRunning() ? this.temporaryAgentWorkDirectory : null);
+                        string limitedWorkBeforeUpgrade = install || fullTemporary ? (this.TemporaryAgentIsRunning() ? this.temporaryAgentWorkDirectory : null) : null;
                         // The token flow counts as active only for the auto-reconnect token when
                         // access was not declined. It also needs a mode already chosen, a pending
                         // completion task, or a visible but disabled token button.
@@ -301,12 +301,20 @@ namespace MeshCentralRouter {
                                     }
                                     string fullArguments = "connect --disableUpdate=1 --hideConsole=1 --exitPID=" + Process.GetCurrentProcess().Id;
                                     WriteServiceDiagnostic("Starting signed temporary Almetia Agent with embedded settings and parent-process lifetime binding.");
-                                    process = Process.Start(new ProcessStartInfo(embedded, fullArguments) {
-                                        UseShellExecute = true,
-                                        Verb = "runas",
-                                        WindowStyle = ProcessWindowStyle.Hidden,
-                                        WorkingDirectory = work
-                                    });
+                                    try {
+                                        process = Process.Start(new ProcessStartInfo(embedded, fullArguments) {
+                                            UseShellExecute = true,
+                                            Verb = "runas",
+                                            WindowStyle = ProcessWindowStyle.Hidden,
+                                            WorkingDirectory = work
+                                        });
+                                    } catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) {
+                                        // A declined elevation prompt throws here, before any exit
+                                        // code exists, and counts as the same decline as exit code
+                                        // 1223 below.
+                                        this.automaticTemporaryAccessDeclined = true;
+                                        throw;
+                                    }
                                     if (process == null) {
                                         throw new InvalidOperationException("اجرای ریموتو آغاز نشد.");
                                     }
@@ -428,6 +436,7 @@ namespace MeshCentralRouter {
             }
             bool restartRequired = false;
             bool scmDeleteAccepted = false;
+            bool temporaryAgentStopped = false;
             try {
                 if (!this.ShowAlmetiaConfirmation(this.T("حذف نصب ریموتو", "Uninstall Almetia"), this.T("آیا سرویس ریموتو از این رایانه حذف شود؟", "Remove the Almetia service from this computer?"), this.T("حذف سرویس", "Uninstall Service"), this.T("انصراف", "Cancel"))) {
                     return;
@@ -441,68 +450,75 @@ namespace MeshCentralRouter {
                     this.settingsServiceStatus.Text = this.T("در حال حذف سرویس ریموتو…", "Uninstalling the Almetia service…");
                 }
                 await Task.Run(delegate {
-                    // Takeover is entered before any stop or delete and left only after the
-                    // service delete succeeds.
+                    // Takeover is entered before any stop or delete and left when the work ends,
+                    // whether the delete succeeded or failed.
                     TemporarySupportServiceTakeover(true);
-                    // A running temporary agent is stopped and cleaned up instead of deleting the
-                    // installed service. The method returns without touching the service.
-                    if (this.TemporaryAgentIsRunning()) {
-                        Process process = this.temporaryAgentProcess;
-                        string work = this.temporaryAgentWorkDirectory;
-                        if (process != null && !process.HasExited) {
-                            process.Kill();
-                            if (!process.WaitForExit(5000)) {
-                                throw new InvalidOperationException("برنامه ریموتو متوقف نشد.");
-                            }
-                        }
-                        StopTemporarySupportService();
-                        this.temporaryAgentProcess = null;
-                        if (!string.IsNullOrEmpty(work)) {
-                            TryDeleteDirectory(work);
-                        }
-                        this.temporaryAgentWorkDirectory = null;
-                        return;
-                    }
-
-                    // Under .NET 4.x, synchronous service control can occasionally block
-                    // the WPF dispatcher here. Use SCM directly and wait asynchronously.
-                    // OpenService retains the service handle across the delete/close below
-                    // and acquires its own stop permission; ServiceController can deadlock here.
-                    IntPtr scm = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
-                    if (scm == IntPtr.Zero) {
-                        throw new Win32Exception(Marshal.GetLastWin32Error());
-                    }
                     try {
-                        IntPtr serviceHandle = OpenService(scm, InstalledServiceName(), SERVICE_ALL_ACCESS);
-                        if (serviceHandle == IntPtr.Zero) {
+                        // A running temporary agent is stopped and cleaned up instead of deleting the
+                        // installed service. The work returns without touching the service, and the
+                        // status then says that only the temporary connection was stopped.
+                        if (this.TemporaryAgentIsRunning()) {
+                            Process process = this.temporaryAgentProcess;
+                            string work = this.temporaryAgentWorkDirectory;
+                            if (process != null && !process.HasExited) {
+                                process.Kill();
+                                if (!process.WaitForExit(5000)) {
+                                    throw new InvalidOperationException("برنامه ریموتو متوقف نشد.");
+                                }
+                            }
+                            StopTemporarySupportService();
+                            this.temporaryAgentProcess = null;
+                            if (!string.IsNullOrEmpty(work)) {
+                                TryDeleteDirectory(work);
+                            }
+                            this.temporaryAgentWorkDirectory = null;
+                            temporaryAgentStopped = true;
+                            return;
+                        }
+
+                        // Under .NET 4.x, synchronous service control can occasionally block
+                        // the WPF dispatcher here. Use SCM directly and wait asynchronously.
+                        // OpenService retains the service handle across the delete/close below
+                        // and acquires its own stop permission; ServiceController can deadlock here.
+                        IntPtr scm = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+                        if (scm == IntPtr.Zero) {
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
                         try {
-                            // The service is stopped through the same handle before DeleteService,
-                            // so it is not left marked for deletion while still running.
-                            StopServiceProcessBeforeDelete(serviceHandle);
-                            if (!DeleteService(serviceHandle)) {
+                            IntPtr serviceHandle = OpenService(scm, InstalledServiceName(), SERVICE_ALL_ACCESS);
+                            if (serviceHandle == IntPtr.Zero) {
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
                             }
-                            // This flag is set only after the service control manager accepted the
-                            // delete.
-                            scmDeleteAccepted = true;
+                            try {
+                                // The service is stopped through the same handle before DeleteService,
+                                // so it is not left marked for deletion while still running.
+                                StopServiceProcessBeforeDelete(serviceHandle);
+                                if (!DeleteService(serviceHandle)) {
+                                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                                }
+                                // This flag is set only after the service control manager accepted the
+                                // delete.
+                                scmDeleteAccepted = true;
+                            } finally {
+                                CloseServiceHandle(serviceHandle);
+                            }
                         } finally {
-                            CloseServiceHandle(serviceHandle);
+                            CloseServiceHandle(scm);
                         }
                     } finally {
-                        CloseServiceHandle(scm);
+                        TemporarySupportServiceTakeover(false);
                     }
-                    TemporarySupportServiceTakeover(false);
                     this.WaitForInstalledServiceStopped();
                 });
-                if (!restartRequired && localNode != null && this.client != null) {
+                if (!restartRequired && !temporaryAgentStopped && localNode != null && this.client != null) {
                     // The server is asked to drop this device only after local removal succeeded
                     // and a client connection exists.
                     string message = new JavaScriptSerializer().Serialize(new { action = "removedevices", nodeids = new string[] { localNode.nodeid } });
                     this.client.sendCommand(message);
                 }
-                string completionMessage = restartRequired
+                string completionMessage = temporaryAgentStopped
+                    ? this.T("اتصال موقت ریموتو متوقف شد؛ سرویس نصب\u200Cشده حذف نشد.", "The temporary Almetia connection was stopped; the installed service was not removed.")
+                    : restartRequired
                     ? this.T("حذف سرویس ثبت شد؛ برای تکمیل، ویندوز را راه\u200Cاندازی مجدد کنید.", "Service removal is pending; restart Windows to complete it.")
                     : this.T("سرویس ریموتو با موفقیت حذف شد.", "The Almetia service was removed successfully.");
                 this.selectionStatus.Text = restartRequired ? completionMessage : "●  " + completionMessage;
@@ -510,7 +526,7 @@ namespace MeshCentralRouter {
                 if (this.settingsServiceStatus != null) {
                     this.settingsServiceStatus.Text = completionMessage;
                 }
-                WriteServiceDiagnostic(restartRequired ? "Uninstall is pending a Windows restart." : "Uninstall completed successfully.");
+                WriteServiceDiagnostic(temporaryAgentStopped ? "Temporary agent stopped; the installed service was left in place." : restartRequired ? "Uninstall is pending a Windows restart." : "Uninstall completed successfully.");
                 if (restartRequired) {
                     this.SystemMessage(this, completionMessage, this.T("حذف نصب ریموتو", "Uninstall Almetia"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 }

@@ -318,9 +318,14 @@ namespace MeshCentralRouter
             command["action"] = "removeDeviceShare";
             command["nodeid"] = activeInviteNodeId;
             command["publicid"] = activeInvitePublicId;
-            // The local state is cleared and completed runs whatever the server replies, including
-            // a timeout or a failure.
-            SendServerCommand(command, delegate(Dictionary<string, object> response) { activeInviteNodeId = activeInvitePublicId = activeInviteCode = null; activeInviteExpires = DateTime.MinValue; if (completed != null) completed(); }, false);
+            // The local state is cleared and completed runs only when the server replies "OK"; a
+            // timeout or a failure is shown and the invitation is kept.
+            SendServerCommand(command, delegate(Dictionary<string, object> response)
+            {
+                string result = response.ContainsKey("result") ? Convert.ToString(response["result"]) : "Invalid response";
+                if (result != "OK") { ShowAlignedMessage(T("لغو دعوت", "Revoke Invitation"), T("دعوت لغو نشد: ", "The invitation could not be revoked: ") + result, true); return; }
+                activeInviteNodeId = activeInvitePublicId = activeInviteCode = null; activeInviteExpires = DateTime.MinValue; if (completed != null) completed();
+            }, false);
         }
 
         /// <summary>

@@ -488,9 +488,9 @@ namespace MeshCentralRouter
         }
 
         /// <summary>
-        /// Has three paths. A running temporary agent is stopped and replaced by the installed
-        /// service. A missing service is installed after a subscription check. An installed service
-        /// is stopped only after authorization and a yes from the user.
+        /// Has three paths. A running temporary agent (its process and the temporary support service)
+        /// is stopped. A missing service is installed after a subscription check. An installed
+        /// service is stopped only after authorization and a yes from the user.
         /// </summary>
         private async System.Threading.Tasks.Task ToggleInstalledService()
         {

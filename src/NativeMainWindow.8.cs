@@ -175,7 +175,7 @@ namespace MeshCentralRouter
                 Task.Run(delegate {
                     for (int retry = 0; retry < 10; retry++)
                     {
-                        if (NativeProgram.ReadToEnd(serviceInfo).IndexOf("service-status=running", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (TemporarySupportServiceIsRunning())
                             break;
                         Thread.Sleep(1000);
                     }

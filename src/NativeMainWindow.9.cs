@@ -116,10 +116,10 @@ namespace MeshCentralRouter
                     if (session.SessionId == Process.GetCurrentProcess().SessionId && !String.IsNullOrWhiteSpace(session.Token)) sessions.Add(session);
                 }
             }
-            // If every entry with a SessionId lacked AlmetiaSessionToken, the agent core is treated
+            // If every entry was a session without AlmetiaSessionToken, the agent core is treated
             // as outdated. This error replaces the empty result instead of leaving the error
             // unset.
-            if (usernameCandidateCount > 0 && sessions.Count == 0 && invalidUsernameSessions > 0)
+            if (usernameCandidateCount > 0 && sessions.Count == 0 && invalidUsernameSessions == usernameCandidateCount)
             {
                 homeSessionLoadError = T("هسته عامل این سرور هنوز به\u200Cروزرسانی نشده است؛ پس از به\u200Cروزرسانی، سرویس سرور را یک\u200Cبار راه\u200Cاندازی مجدد کنید.", "This server is still using an older agent core; update it, then restart the server service once.");
                 NativeMainWindow.WriteServiceDiagnostic("Device access session discovery returned " + usernameCandidateCount + " session(s) without AlmetiaSessionToken.");

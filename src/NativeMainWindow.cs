@@ -226,9 +226,9 @@ namespace MeshCentralRouter
             page.FlowDirection = persian ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
             try
             {
-                // The window icon is taken from the running executable file. If that fails, the
-                // default icon is kept.
-                Icon = BitmapFrame.Create(new Uri(Assembly.GetExecutingAssembly().Location));
+                // The window icon is the embedded product icon. If that fails, the default icon is
+                // kept.
+                Icon = NativeProgram.ProductIcon();
             }
             catch { }
             Content = page;

@@ -363,11 +363,11 @@ namespace MeshCentralRouter
                 byte[] buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, buffer.Length);
                 // AddMemoryFont takes a pointer to unmanaged memory, so the managed bytes are
-                // copied into a CoTaskMem block first.
+                // copied into a CoTaskMem block first. The block is never freed: the collection
+                // reads the font from it for as long as the collection lives.
                 IntPtr memory = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(buffer.Length);
                 System.Runtime.InteropServices.Marshal.Copy(buffer, 0, memory, buffer.Length);
                 Collection.AddMemoryFont(memory, buffer.Length);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(memory);
             }
         }
 

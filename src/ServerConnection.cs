@@ -8,9 +8,6 @@ namespace MeshCentralRouter
         internal const string Cloud = "cloud";
         internal const string Local = "local";
 
-        // The local server address when none is set (the sign-in page shows "Not configured").
-        internal const string DefaultLocal = "";
-
         // Local only for the mode "local" (any letter case) with an absolute http or https address;
         // anything else is Cloud. addressIgnored tells that an address was given but is not used.
         internal static string Normalize(string mode, string address, out bool addressIgnored)
