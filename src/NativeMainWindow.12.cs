@@ -301,20 +301,12 @@ namespace MeshCentralRouter {
                                     }
                                     string fullArguments = "connect --disableUpdate=1 --hideConsole=1 --exitPID=" + Process.GetCurrentProcess().Id;
                                     WriteServiceDiagnostic("Starting signed temporary Almetia Agent with embedded settings and parent-process lifetime binding.");
-                                    try {
-                                        process = Process.Start(new ProcessStartInfo(embedded, fullArguments) {
-                                            UseShellExecute = true,
-                                            Verb = "runas",
-                                            WindowStyle = ProcessWindowStyle.Hidden,
-                                            WorkingDirectory = work
-                                        });
-                                    } catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) {
-                                        // A declined elevation prompt throws here, before any exit
-                                        // code exists, and counts as the same decline as exit code
-                                        // 1223 below.
-                                        this.automaticTemporaryAccessDeclined = true;
-                                        throw;
-                                    }
+                                    process = this.StartElevatedTemporaryAgent(new ProcessStartInfo(embedded, fullArguments) {
+                                        UseShellExecute = true,
+                                        Verb = "runas",
+                                        WindowStyle = ProcessWindowStyle.Hidden,
+                                        WorkingDirectory = work
+                                    });
                                     if (process == null) {
                                         throw new InvalidOperationException("اجرای ریموتو آغاز نشد.");
                                     }
@@ -369,7 +361,7 @@ namespace MeshCentralRouter {
                                     File.Move(agentFile, embedded);
                                     File.WriteAllText(Path.ChangeExtension(embedded, ".msh"), settings, new UTF8Encoding(false));
                                     WriteServiceDiagnostic("Unsigned test build detected; starting an elevated temporary console Agent with sidecar settings and no persistent service.");
-                                    process = Process.Start(new ProcessStartInfo(embedded, "connect --disableUpdate=1 --hideConsole=1") {
+                                    process = this.StartElevatedTemporaryAgent(new ProcessStartInfo(embedded, "connect --disableUpdate=1 --hideConsole=1") {
                                         UseShellExecute = true,
                                         Verb = "runas",
                                         WindowStyle = ProcessWindowStyle.Hidden,
@@ -421,6 +413,20 @@ namespace MeshCentralRouter {
                         this.runActionButton.IsEnabled = true;
                     }
                 }
+        }
+
+        /// <summary>
+        /// Starts an elevated temporary agent or its launcher. A declined elevation prompt throws
+        /// before any exit code exists; it counts as declining temporary access, as exit code 1223
+        /// does.
+        /// </summary>
+        private Process StartElevatedTemporaryAgent(ProcessStartInfo info) {
+            try {
+                return Process.Start(info);
+            } catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) {
+                this.automaticTemporaryAccessDeclined = true;
+                throw;
+            }
         }
 
         /// <summary>
