@@ -11,7 +11,7 @@ namespace MeshCentralRouter
 {
     sealed partial class NativeMainWindow : Window
     {
-        // Read by the unreached OnHomeConnectCodeRedeem handler (9.cs); no page builds this box.
+        // Read by the unreached OnHomeConnectCodeRedeem handler (NativeMainWindow.HomeActions.cs); no page builds this box.
         private TextBox homeOtherConnectCodeBox;
         // The target of the last home Connect, as "device-token:<device ID>".
         private string _currentDeviceIp;
