@@ -94,7 +94,7 @@ namespace MeshCentralRouter {
             selectionStatus.Text = (install ? "در حال نصب سرویس ریموتو…" : "در حال اجرای ریموتو…");
             selectionStatus.Foreground = (Brush)Brush("#157CA8");
             agentDeploymentBusy = true;
-            WriteServiceDiagnostic("Version=1.2.4.281; deployment=" + ((install ? "service" : (fullTemporary ? "full-temporary" : "limited-temporary"))) + "; selected group=" + mesh.name);
+            WriteServiceDiagnostic("Version=" + AppVersion + "; deployment=" + ((install ? "service" : (fullTemporary ? "full-temporary" : "limited-temporary"))) + "; selected group=" + mesh.name);
             // When upgrading from a running limited agent to a service or full temporary agent,
             // that process and its work directory are captured now. RunAgentDeployment then gets
             // the old agent even if the fields change while it runs on the worker thread.

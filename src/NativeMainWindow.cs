@@ -150,7 +150,7 @@ namespace MeshCentralRouter
             {
                 ResetTemporarySessionOwnership();
             };
-            WriteServiceDiagnostic("Application started; version=1.2.4.281; Windows session=" + Process.GetCurrentProcess().SessionId);
+            WriteServiceDiagnostic("Application started; version=" + AppVersion + "; Windows session=" + Process.GetCurrentProcess().SessionId);
             try
             {
                 // Registry.GetValue returns the default only when the value is missing. If the
@@ -336,7 +336,7 @@ namespace MeshCentralRouter
             };
             versionPanel.Children.Add(new TextBlock
             {
-                Text = "v1.2.4.281", Foreground = Brush("#6E8298"),
+                Text = "v" + AppVersion, Foreground = Brush("#6E8298"),
                 FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center,
                 FlowDirection = FlowDirection.LeftToRight
             });
