@@ -101,13 +101,13 @@ namespace MeshCentralRouter {
         private async Task RefreshLoginCapabilities(bool rebuild) {
             string version = null;
             try {
-                string text = await Http.GetStringAsync(ServerUrl + "/meshserver.ashx?c=serverinfo");
-                version = JavaScriptNumber(new JavaScriptSerializer().DeserializeObject(text), "serverversion");
+                string serverInfo = await Http.GetStringAsync(ServerUrl + "/meshserver.ashx?c=serverinfo");
+                version = JsonValueText(new JavaScriptSerializer().DeserializeObject(serverInfo), "serverversion");
             } catch { }
             VersionParts parsed;
             // Capabilities are only ever switched on here. A failed request, an unparsable version
             // or an older server leaves both flags at their previous values.
-            if (version != null && VersionParts.TryParse(version, out parsed) && parsed.AtLeast(AlmetiaMinMajor, AlmetiaMinMinor, AlmetiaMinPatch, AlmetiaMinVersion)) {
+            if (version != null && VersionParts.TryParse(version, out parsed) && parsed.AtLeast(AlmetiaMinMajor, AlmetiaMinMinor, AlmetiaMinPatch, AlmetiaMinBuild)) {
                 serverAllowsSms = true;
                 // Personnel-code sign-in additionally requires server version 10.0.1 or later.
                 serverAllowsPersonnel = parsed.AtLeast(10, 0, 1, 0);
@@ -339,23 +339,23 @@ namespace MeshCentralRouter {
                     if (storedPassword.PlainText().Length == 0) throw new InvalidOperationException(T("رمز عبور را وارد کنید.", "Enter your password."));
                     if (storedPassword.PlainText() != confirm) throw new InvalidOperationException(T("رمز عبور و تکرار آن یکسان نیستند.", "The password and confirmation do not match."));
                     await Task.Run(async () => {
-                        var status = await JosonAsync("action=userinfo");
-                        string username = Require(status, "username", "email", "_id");
-                        int isReset = Convert.ToInt32(Require(status, "passwordreset"));
+                        var userInfo = await JsonAsync("action=userinfo");
+                        string username = Require(userInfo, "username", "email", "_id");
+                        int isReset = Convert.ToInt32(Require(userInfo, "passwordreset"));
                         // A missing passwordrequirements entry or a missing "min" value counts as
                         // a minimum of 0, leaving only the 8-character rule.
-                        int minLength = status.ContainsKey("passwordrequirements") ? Convert.ToInt32(Unwrap(status["passwordrequirements"])["min"] ?? 0) : 0;
+                        int minLength = userInfo.ContainsKey("passwordrequirements") ? Convert.ToInt32(Unwrap(userInfo["passwordrequirements"])["min"] ?? 0) : 0;
                         if (storedPassword.PlainText().Length < minLength || storedPassword.PlainText().Length < 8 || storedPassword.PlainText().StartsWith("~", StringComparison.Ordinal))
                             throw new InvalidOperationException(minLength > 0 ? T("حداقل طول رمز عبور ", "The minimum password length is ") + minLength + T(" کاراکتر است.", " characters.") : T("رمز عبور باید حداقل هشت کاراکتر و نباید با «~» شروع شود.", "The password must contain at least eight characters and cannot start with «~»."));
-                        var set = new Dictionary<string, object>();
+                        var accountChange = new Dictionary<string, object>();
                         // The old password is sent only when the account is not in password-reset
                         // state (passwordreset 1).
-                        set["action"] = "accountchange"; if (isReset != 1) set["oldpass"] = ExistingPassword;
-                        set["passActual"] = storedPassword.PlainText(); set["passConfirm"] = confirm.PlainText(); set["user"] = username;
-                        Unwrap(await JosonAsync(set));
+                        accountChange["action"] = "accountchange"; if (isReset != 1) accountChange["oldpass"] = ExistingPassword;
+                        accountChange["passActual"] = storedPassword.PlainText(); accountChange["passConfirm"] = confirm; accountChange["user"] = username;
+                        Unwrap(await JsonAsync(accountChange));
                     });
                     ExistingPassword = ""; storedPassword.Dispose(); storedPassword = existingPassword.ToSecureString();
-                    RememberSettings();
+                    RememberRegisteredName();
                     ConnectCookie(registrationAuth);
                 } else if (authStage > 0) {
                     if (token.Length == 0) throw new InvalidOperationException(T("کد دوعاملی را وارد کنید.", "Enter the two-factor code."));
@@ -369,13 +369,13 @@ namespace MeshCentralRouter {
                     ConnectCookie(ExtractAuthCookie(auth));
                 } else if (smsMode) {
                     await Task.Run(() => {
-                        var login = Login("action=login&password2=" + Uri.EscapeDataString(TestUser),
-                            "domain=" + Uri.EscapeDataString(LoginDomain), "action=sendsms", "newAccount=0", "userid=" + Uri.EscapeDataString(TestUser), "lop=0", "ip=N/A", "phoneindex=0", "reason=" + Uri.EscapeDataString(identifier));
+                        var login = Login("action=login&password2=" + Uri.EscapeDataString(SmsAccountName),
+                            "domain=" + Uri.EscapeDataString(LoginDomain), "action=sendsms", "newAccount=0", "userid=" + Uri.EscapeDataString(SmsAccountName), "lop=0", "ip=N/A", "phoneindex=0", "reason=" + Uri.EscapeDataString(identifier));
                         ExistingPassword = ExtractPassword(login); storedPassword = ExistingPassword.ToSecureString();
                         // A cookie at this point, or any mode other than 4, is treated as the
                         // number being unknown or SMS being unavailable.
                         if (ExtractAuthCookie(login) != null || ExtractLoginMode(login) != 4) throw new InvalidOperationException(T("شماره همراه در سرور یافت نشد یا پشتیبانی ورود پیامکی در سرور فعال نیست.", "The mobile number was not found on the server, or SMS sign-in is unavailable."));
-                        login = Login("action=login", "domain=" + Uri.EscapeDataString(LoginDomain), "action=authcookie", "username=" + Uri.EscapeDataString(TestUser), "password=" + Uri.EscapeDataString(ExistingPassword), "newAccount=0", "userid=" + Uri.EscapeDataString(TestUser), "lop=0", "ip=N/A", "reason=" + Uri.EscapeDataString(identifier));
+                        login = Login("action=login", "domain=" + Uri.EscapeDataString(LoginDomain), "action=authcookie", "username=" + Uri.EscapeDataString(SmsAccountName), "password=" + Uri.EscapeDataString(ExistingPassword), "newAccount=0", "userid=" + Uri.EscapeDataString(SmsAccountName), "lop=0", "ip=N/A", "reason=" + Uri.EscapeDataString(identifier));
                         // Mode 7 is the only response accepted as "SMS code sent".
                         if (ExtractLoginMode(login) != 7) throw new InvalidOperationException(T("ارسال کد تأیید پیامکی انجام نشد. شماره همراه یا وضعیت حساب را بررسی کنید.", "The SMS verification code could not be sent. Check the mobile number and account status."));
                     });
@@ -419,9 +419,8 @@ namespace MeshCentralRouter {
                     Dispatcher.Invoke(delegate { tokenBox.Clear(); authStage = 2; UpdateLoginState(); });
                     return;
                 }
-                string code = verificationCode;
-                if (code.Length == 0) throw new InvalidOperationException("کد دوعاملی را وارد کنید.");
-                string verified = Post("action=tokenlogin&token=" + Uri.EscapeDataString(code));
+                if (verificationCode.Length == 0) throw new InvalidOperationException("کد دوعاملی را وارد کنید.");
+                string verified = Post("action=tokenlogin&token=" + Uri.EscapeDataString(verificationCode));
                 string finalCookie = ExtractAuthCookie(verified);
                 if (finalCookie == null) throw new InvalidOperationException("کد دوعاملی پذیرفته نشد یا منقضی شده است.");
                 Dispatcher.Invoke(() => ConnectCookie(finalCookie));

@@ -43,10 +43,9 @@ namespace MeshCentralRouter
                     return;
                 }
 
-                string code = verificationCode;
                 // An empty code is rejected before any request is sent. The stage is left
                 // unchanged, so the user can retry at the same step.
-                if (code.Length == 0)
+                if (verificationCode.Length == 0)
                 {
                     throw new InvalidOperationException("کد تأیید را وارد کنید.");
                 }
@@ -55,7 +54,7 @@ namespace MeshCentralRouter
                 // the SMS ones.
                 string action = authStage == 1 ? "remotosmsverify" : "remotosmstotpverify";
                 string field = authStage == 1 ? "smscode" : "totpcode";
-                string response = Post("action=" + action + "&" + field + "=" + Uri.EscapeDataString(code));
+                string response = Post("action=" + action + "&" + field + "=" + Uri.EscapeDataString(verificationCode));
                 // An auth cookie in the response ends the flow at any stage, so the checks below
                 // only run when the server did not authenticate.
                 string auth = ExtractAuthCookie(response);
@@ -266,7 +265,7 @@ namespace MeshCentralRouter
             ShowApplication("home");
         }
 
-        private void ShowDevicesLegacy()
+        private void ShowInstallAndConnectPage()
         {
             DetachSharedControls();
             Width = 820;

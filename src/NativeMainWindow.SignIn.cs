@@ -18,11 +18,11 @@ namespace MeshCentralRouter
     {
         // The lowest server version (major, minor, patch, fourth part) that offers SMS sign-in;
         // personnel-code sign-in needs 10.0.1 (RefreshLoginCapabilities).
-        private const int AlmetiaMinMajor = 10, AlmetiaMinMinor = 0, AlmetiaMinPatch = 0, AlmetiaMinVersion = 0;
+        private const int AlmetiaMinMajor = 10, AlmetiaMinMinor = 0, AlmetiaMinPatch = 0, AlmetiaMinBuild = 0;
 
         // The account name under which the SMS sign-in asks the server to send a code; the mobile
         // number itself travels as "reason".
-        private const string TestUser = "sms";
+        private const string SmsAccountName = "sms";
 
         // Set while a sign-in or invitation request runs, so a second click is ignored.
         private bool busy;
@@ -133,17 +133,17 @@ namespace MeshCentralRouter
         }
 
         // Posts a form (text or fields) and returns the JSON reply.
-        private Task<Dictionary<string, object>> JosonAsync(string form)
+        private Task<Dictionary<string, object>> JsonAsync(string form)
         {
             return Task.Run<Dictionary<string, object>>(() => Unwrap(Post(form)));
         }
 
-        private Task<Dictionary<string, object>> JosonAsync(Dictionary<string, object> fields)
+        private Task<Dictionary<string, object>> JsonAsync(Dictionary<string, object> fields)
         {
             var form = new StringBuilder();
             foreach (KeyValuePair<string, object> field in fields)
                 form.Append(form.Length > 0 ? "&" : "").Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(Convert.ToString(field.Value, CultureInfo.InvariantCulture) ?? ""));
-            return JosonAsync(form.ToString());
+            return JsonAsync(form.ToString());
         }
 
         // A JSON object (or its text) from the server; its "error", or a "result" other than "ok", is thrown.
@@ -221,7 +221,7 @@ namespace MeshCentralRouter
         }
 
         // A value of a deserialized JSON object as invariant text, such as the server version.
-        private static string JavaScriptNumber(object json, string name)
+        private static string JsonValueText(object json, string name)
         {
             return ReplyText(json as Dictionary<string, object>, name);
         }
@@ -252,7 +252,7 @@ namespace MeshCentralRouter
 
         // Keeps the name entered at registration as the account's name until the server's user
         // information carries one (LoggedDisplayName).
-        private void RememberSettings()
+        private void RememberRegisteredName()
         {
             registeredDisplayName = firstNameBox.Text.Trim() + " " + lastNameBox.Text.Trim();
         }
@@ -289,11 +289,11 @@ namespace MeshCentralRouter
         // Opens the invited device in the guest window, with the token as the page's auth value.
         private async Task ConnectRelay(string url, string token, string nodeName, DateTime expires)
         {
-            UriBuilder page = new UriBuilder(url);
-            string query = page.Query.TrimStart('?');
-            page.Query = (query.Length > 0 ? query + "&" : "") + "auth=" + Uri.EscapeDataString(token);
+            UriBuilder address = new UriBuilder(url);
+            string query = address.Query.TrimStart('?');
+            address.Query = (query.Length > 0 ? query + "&" : "") + "auth=" + Uri.EscapeDataString(token);
             if (!await NativeProgram.EnsureWebView2RuntimeAsync(this)) return;
-            NativeGuestWindow guest = new NativeGuestWindow(page.Uri, inviteClientId, nodeName, expires, persian, !useCloudServer && trustInvalidLocalCertificate, true);
+            NativeGuestWindow guest = new NativeGuestWindow(address.Uri, inviteClientId, nodeName, expires, persian, !useCloudServer && trustInvalidLocalCertificate, true);
             ShowConnectionWindow(guest);
         }
     }

@@ -160,7 +160,7 @@ namespace MeshCentralRouter
         }
 
         /// <summary>
-        /// The status line of the current page: the legacy devices page's line while that page
+        /// The status line of the current page: the install-and-connect page's line while that page
         /// is shown, otherwise the sign-in page's.
         /// </summary>
         private TextBlock Status

@@ -27,11 +27,5 @@ namespace MeshCentralRouter
             try { return Marshal.PtrToStringUni(text, secure.Length); }
             finally { Marshal.ZeroFreeGlobalAllocUnicode(text); }
         }
-
-        // A text that is already plain (null reads as "").
-        public static string PlainText(this string text)
-        {
-            return text ?? "";
-        }
     }
 }
