@@ -99,7 +99,7 @@ namespace MeshCentralRouter {
             }
             // The embedded console is offered only for non-Windows devices, judged by the OS
             // description lacking "windows" or " win".
-            bool originalConsoleVisible = client.canUseEmbeddedConsole && os.IndexOf("windows", StringComparison.OrdinalIgnoreCase) < 0 && os.IndexOf(" win", StringComparison.OrdinalIgnoreCase) < 0;
+            bool showIp = client.canUseEmbeddedConsole && os.IndexOf("windows", StringComparison.OrdinalIgnoreCase) < 0 && os.IndexOf(" win", StringComparison.OrdinalIgnoreCase) < 0;
             // Sessions are queried only when the service is installed and online, since no session
             // list can be fetched otherwise.
             var sessions = (installed && online) ? await RefreshHomeInteractiveSessions(client.currentNode) : new List<AlmetiaInteractiveSession>();
@@ -107,7 +107,6 @@ namespace MeshCentralRouter {
             // An installed service is offered when a session has the Almetia agent. It is also
             // offered when the device looks offline, so the user can try once.
             bool showAlmetia = installed && (hasAlmetiaSession || !online);
-            bool showIp = originalConsoleVisible;
             Action apply = () => {
                 // This runs after several awaits, so it rechecks that the home section and current
                 // node are still present.
@@ -379,20 +378,20 @@ namespace MeshCentralRouter {
         }
         private Border DeviceRow(string name, string state, string group, string address, bool header, NodeClass node) {
             var row = new Border { Background = header ? Brush("#EAF4FC") : SurfaceBrush(), BorderBrush = Brush("#D2E2F0"), BorderThickness = new Thickness(1), Padding = new Thickness(8, 7, 8, 7), Margin = new Thickness(0,0,0,3), CornerRadius = new CornerRadius(6) };
-            var g = new Grid();
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.8, GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.8, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
             // The fixed 162-pixel last column lines up the header's connection label with the
             // action buttons in each row.
-            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(162) });
-            g.Children.Add(Cell(name, header));
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(162) });
+            grid.Children.Add(Cell(name, header));
             // Status color is chosen from the displayed text, in either language, rather than from
             // the node.
-            var st = Cell(state, header); st.Foreground = header ? Brush("#19334F") : state.Contains("Online") || state.Contains("آنلاین") ? Brush("#188D63") : Brush("#8799AA"); Grid.SetColumn(st,1); g.Children.Add(st);
-            var gr = Cell(group, header); Grid.SetColumn(gr,2); g.Children.Add(gr);
-            var ad = Cell(address, header); ad.FlowDirection = FlowDirection.LeftToRight; Grid.SetColumn(ad,3); g.Children.Add(ad);
+            var statusCell = Cell(state, header); statusCell.Foreground = header ? Brush("#19334F") : state.Contains("Online") || state.Contains("آنلاین") ? Brush("#188D63") : Brush("#8799AA"); Grid.SetColumn(statusCell,1); grid.Children.Add(statusCell);
+            var groupCell = Cell(group, header); Grid.SetColumn(groupCell,2); grid.Children.Add(groupCell);
+            var addressCell = Cell(address, header); addressCell.FlowDirection = FlowDirection.LeftToRight; Grid.SetColumn(addressCell,3); grid.Children.Add(addressCell);
             if (!header && node != null) {
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, FlowDirection = FlowDirection.LeftToRight };
                 var ip = ConnectionIconButton(false, T("اتصال با نرم افزار ریموتو", "Connect with Almetia")); ip.Click += delegate { OpenViewer(node); };
@@ -402,11 +401,11 @@ namespace MeshCentralRouter {
                 if (persian) { actions.Children.Add(remote); actions.Children.Add(ip); }
                 else { actions.Children.Add(ip); actions.Children.Add(remote); }
                 if ((node.conn & 1) != 0) actions.Children.Add(DeviceInviteButton(node));
-                Grid.SetColumn(actions,4); g.Children.Add(actions);
+                Grid.SetColumn(actions,4); grid.Children.Add(actions);
             } else {
-                var conn = Cell(T("اتصال", "Connection"), true); Grid.SetColumn(conn,4); g.Children.Add(conn);
+                var connectionHeader = Cell(T("اتصال", "Connection"), true); Grid.SetColumn(connectionHeader,4); grid.Children.Add(connectionHeader);
             }
-            row.Child = g;
+            row.Child = grid;
             return row;
         }
     }

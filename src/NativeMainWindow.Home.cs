@@ -14,7 +14,7 @@ namespace MeshCentralRouter
         // Read by the unreached OnHomeConnectCodeRedeem handler (NativeMainWindow.HomeActions.cs); no page builds this box.
         private TextBox homeOtherConnectCodeBox;
         // The target of the last home Connect, as "device-token:<device ID>".
-        private string _currentDeviceIp;
+        private string currentDeviceTarget;
 
         // Throws with the expiry line's text when no new code came back.
         private async Task RotateMyAccessCode()
@@ -93,7 +93,7 @@ namespace MeshCentralRouter
         /// </summary>
         private string HomeApprovalError(Exception e, string fallback)
         {
-            var response = e is WebException ? ((WebException)e).Response as HttpWebResponse : null;
+            var response = (e as WebException)?.Response as HttpWebResponse;
             if (response != null && (int)response.StatusCode == 429) return T("تعداد تلاش‌ها بیش از حد مجاز است. ده دقیقه دیگر دوباره تلاش کنید.", "Too many attempts. Try again in ten minutes.");
             if (response != null) return T("کد دستگاه یا رمز یک‌بارمصرف معتبر نیست یا قبلاً استفاده شده است.", "The device ID or one-time code is invalid or has already been used.");
             if (e is OperationCanceledException) return T("اتصال لغو شد.", "Connection cancelled.");

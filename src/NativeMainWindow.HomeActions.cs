@@ -22,10 +22,10 @@ namespace MeshCentralRouter
     {
         private async void OnHomeConnectCodeRedeem(object sender, RoutedEventArgs e)
         {
-            string otherConnect = homeOtherConnectCodeBox == null ? "" : homeOtherConnectCodeBox.Text.Trim();
+            string connectCode = homeOtherConnectCodeBox == null ? "" : homeOtherConnectCodeBox.Text.Trim();
             // The code must be exactly 32 characters after trimming. A missing box gives an empty
             // string, which fails this check instead of throwing.
-            if (otherConnect.Length != 32) { MessageBox.Show(T("کد اتصال باید 32 نویسه باشد.", "The connection code must be 32 characters.")); return; }
+            if (connectCode.Length != 32) { MessageBox.Show(T("کد اتصال باید 32 نویسه باشد.", "The connection code must be 32 characters.")); return; }
             Mouse.OverrideCursor = Cursors.Wait;
             // The finally block restores the cursor even when redeeming throws.
             try { await RedeemDeviceAccess(sender as Button); }
@@ -95,18 +95,18 @@ namespace MeshCentralRouter
                 return null;
             }
             var sessions = new List<AlmetiaInteractiveSession>();
-            var collection = response["data"] as Dictionary<string, object>;
-            int usernameCandidateCount = collection == null ? 0 : collection.Count;
-            int invalidUsernameSessions = 0;
-            if (collection != null)
+            var sessionEntries = response["data"] as Dictionary<string, object>;
+            int sessionEntryCount = sessionEntries == null ? 0 : sessionEntries.Count;
+            int sessionsWithoutToken = 0;
+            if (sessionEntries != null)
             {
-                foreach (var value in collection.Values)
+                foreach (var value in sessionEntries.Values)
                 {
                     var item = value as Dictionary<string, object>;
                     if (item == null || !item.ContainsKey("SessionId")) continue;
                     // Entries without a token are counted separately from those without a
                     // username. Only the token count drives the outdated-core message.
-                    if (!item.ContainsKey("AlmetiaSessionToken")) { invalidUsernameSessions++; continue; }
+                    if (!item.ContainsKey("AlmetiaSessionToken")) { sessionsWithoutToken++; continue; }
                     string username = item.ContainsKey("Username") ? Convert.ToString(item["Username"]) : "";
                     if (String.IsNullOrWhiteSpace(username)) continue;
                     var session = new AlmetiaInteractiveSession { SessionId = Convert.ToInt32(item["SessionId"]), Token = Convert.ToString(item["AlmetiaSessionToken"]), Username = username, Domain = item.ContainsKey("Domain") ? Convert.ToString(item["Domain"]) : "", Station = item.ContainsKey("StationName") ? Convert.ToString(item["StationName"]) : "", State = item.ContainsKey("State") ? Convert.ToString(item["State"]) : T("متصل", "Connected") };
@@ -119,10 +119,10 @@ namespace MeshCentralRouter
             // If every entry was a session without AlmetiaSessionToken, the agent core is treated
             // as outdated. This error replaces the empty result instead of leaving the error
             // unset.
-            if (usernameCandidateCount > 0 && sessions.Count == 0 && invalidUsernameSessions == usernameCandidateCount)
+            if (sessionEntryCount > 0 && sessions.Count == 0 && sessionsWithoutToken == sessionEntryCount)
             {
                 homeSessionLoadError = T("هسته عامل این سرور هنوز به\u200Cروزرسانی نشده است؛ پس از به\u200Cروزرسانی، سرویس سرور را یک\u200Cبار راه\u200Cاندازی مجدد کنید.", "This server is still using an older agent core; update it, then restart the server service once.");
-                NativeMainWindow.WriteServiceDiagnostic("Device access session discovery returned " + usernameCandidateCount + " session(s) without AlmetiaSessionToken.");
+                NativeMainWindow.WriteServiceDiagnostic("Device access session discovery returned " + sessionEntryCount + " session(s) without AlmetiaSessionToken.");
             }
             // Sorts sessions in the "Active" state first, then by ascending SessionId. Comparing
             // b's flag to a's puts true before false, so an Active session 3 sorts ahead of a

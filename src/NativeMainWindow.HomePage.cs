@@ -194,7 +194,7 @@ namespace MeshCentralRouter
 
                     RemoteTokenRecord token = AddRemoteDeviceToken(deviceId, ticket, accessCode);
                     // Marks the current target as a token connection for this device ID.
-                    _currentDeviceIp = "device-token:" + deviceId;
+                    currentDeviceTarget = "device-token:" + deviceId;
                     AppendLog(T("اتصال با کد دستگاه و رمز یک\u200Cبارمصرف ایجاد شد: ", "Connection created with a device ID and one-time code: ") + deviceId);
                     homeAccessStatus.Text = "";
                     // The status text is cleared before opening the panel so no earlier error
@@ -444,11 +444,8 @@ namespace MeshCentralRouter
             System.Windows.Threading.DispatcherTimer keyboardTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             Action refreshKeyboard = delegate
             {
-                // This is deliberately added beside the normal password
-                // workflow. It does not modify password masking or the
-                // connection code; it only shows the active Windows input
-                // language, which is required when Persian Yeh/Keh entry
-                // would otherwise look identical to Arabic Yeh/Keh entry.
+                // Shows the active Windows input language, since Persian Yeh/Keh entry would
+                // otherwise look identical to Arabic Yeh/Keh entry.
                 CultureInfo lang = InputLanguageManager.Current.CurrentInputLanguage;
                 bool capsLock = Keyboard.IsKeyToggled(Key.Capital);
                 keyboardState.Text = T("صفحه\u200Cکلید: ", "Keyboard: ")

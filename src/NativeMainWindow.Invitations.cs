@@ -172,10 +172,10 @@ namespace MeshCentralRouter
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var text = new StackPanel();
-            text.Children.Add(new TextBlock { Text = heading, FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Brush("#19334F") });
-            text.Children.Add(new TextBlock { Text = description, FontSize = 9.5, Foreground = Brush("#6E8298"), Margin = new Thickness(0, 2, 0, 0) });
-            grid.Children.Add(text);
+            var textStack = new StackPanel();
+            textStack.Children.Add(new TextBlock { Text = heading, FontSize = 11.5, FontWeight = FontWeights.Bold, Foreground = Brush("#19334F") });
+            textStack.Children.Add(new TextBlock { Text = description, FontSize = 9.5, Foreground = Brush("#6E8298"), Margin = new Thickness(0, 2, 0, 0) });
+            grid.Children.Add(textStack);
             var check = new CheckBox { IsChecked = value, IsEnabled = !disabled, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
             // Called once immediately with a dummy RoutedEventArgs so the check mark direction is
             // set before the control is shown.
