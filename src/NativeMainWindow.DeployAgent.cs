@@ -85,7 +85,7 @@ namespace MeshCentralRouter {
                 this.runActionButton.IsEnabled = false;
             }
             try {
-                    string mode = install
+                    string progressText = install
                         ? "در حال نصب ریموتو به صورت سرویس دائمی…"
                         : fullTemporary
                             ? "در حال آماده\u200Cسازی سرویس موقت ریموتو…"
@@ -126,12 +126,12 @@ namespace MeshCentralRouter {
                         // not the request was approved.
                         this.automaticTemporaryAccessRequestActive = false;
                         if (mustDeclineLimited) {
-                            this.marginHint.Text = this.T(
+                            this.accessStatusLine.Text = this.T(
                                 "دسترسی موقت مجاز نشد؛ ریموتو آماده است.",
                                 "Temporary access was not approved; Almetia is ready.");
                             return;
                         }
-                        this.selectionStatus.Text = mode;
+                        this.selectionStatus.Text = progressText;
                         this.selectionStatus.Foreground = Brush("#157CA8");
                         MeshClass mesh = await this.JoinFirstMeshForLocalDeviceAsync();
                         // A limited session's work folder is remembered only when upgrading to
@@ -173,7 +173,7 @@ namespace MeshCentralRouter {
                                 } catch (InvalidDataException ex) {
                                     // Release builds are Authenticode-signed. In development/test builds the unsigned
                                     // base can be used beside an Agent-supported MSH sidecar instead.
-                                    if (ex.Message != "عامل پایه فاقد جدول امضای معتبر است." ||
+                                    if (ex.Message != AgentPackage.UnsignedBaseMessage ||
                                         HasPeCertificateTable(Assembly.GetExecutingAssembly().Location)) {
                                         throw;
                                     }
@@ -236,12 +236,12 @@ namespace MeshCentralRouter {
                                 bool signed = HasPeCertificateTable(agentFile);
                                 if (signed) {
                                     if (!fullTemporary) {
-                                        string agentBytes = Encoding.ASCII.GetString(File.ReadAllBytes(agentFile));
+                                        string agentText = Encoding.ASCII.GetString(File.ReadAllBytes(agentFile));
                                         // The agent binary is scanned as ASCII for the
                                         // limited-session switch. If the string is absent, the run
                                         // stops before any process starts, so no elevation prompt
                                         // is shown.
-                                        if (!agentBytes.Contains("--userSessionOnly=1")) {
+                                        if (!agentText.Contains("--userSessionOnly=1")) {
                                             throw new InvalidOperationException(this.T("عامل این معماری هنوز از اتصال بدون ادمین پشتیبانی نمی\u200Cکند؛ درخواست ارتقای دسترسی اجرا نشد.", "This architecture's Agent does not support limited access yet; no elevation was requested."));
                                         }
 
@@ -540,16 +540,16 @@ namespace MeshCentralRouter {
             } catch (Win32Exception ex) {
                 // Win32 error 1223 is shown as a user cancellation. Other native errors show their
                 // system message, and the log path is added to the dialog.
-                string text = ex.NativeErrorCode == 1223
+                string message = ex.NativeErrorCode == 1223
                     ? this.T("حذف نصب توسط کاربر لغو شد.", "Uninstall was cancelled by the user.")
                     : ex.Message;
-                WriteServiceDiagnostic("Uninstall Win32 error: " + text);
-                this.selectionStatus.Text = text;
+                WriteServiceDiagnostic("Uninstall Win32 error: " + message);
+                this.selectionStatus.Text = message;
                 this.selectionStatus.Foreground = Brush("#D64B5D");
                 if (this.settingsServiceStatus != null) {
-                    this.settingsServiceStatus.Text = text;
+                    this.settingsServiceStatus.Text = message;
                 }
-                this.SystemMessage(this, text + "\n\n" + this.T("گزارش: ", "Log: ") + ServiceDiagnosticLogPath(), this.T("خطای حذف نصب", "Uninstall Error"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                this.SystemMessage(this, message + "\n\n" + this.T("گزارش: ", "Log: ") + ServiceDiagnosticLogPath(), this.T("خطای حذف نصب", "Uninstall Error"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             } catch (Exception ex) {
                 WriteServiceDiagnostic("Uninstall error: " + ex);
                 this.selectionStatus.Text = ex.Message;

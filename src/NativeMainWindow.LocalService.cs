@@ -122,9 +122,7 @@ namespace MeshCentralRouter
             }
             arguments.Append(" --nodeid=" + nodeId);
 
-            // Keep old limited packages working if the server does not create
-            // grouped settings. Current SSO packages pass the full grouped
-            // helper shape above and this compatibility switch is unused.
+            // The package gets the settings of the selected group.
             var mesh = groupBox.SelectedItem as MeshClass;
             if (mesh == null)
             {
@@ -138,11 +136,8 @@ namespace MeshCentralRouter
                 File.WriteAllText(settingsPath, settings, new UTF8Encoding(false));
                 ProcessStartInfo meshInfo;
                 if (!ManifestBool(AgentManifest, "legacyTemporary"))
-                    // Anonymous wrapper for old 281 packages. Its management name is
-                    // taken from DeviceName, while the short path keeps its global
-                    // helper pipe and generated name under the 260-character service
-                    // launch limit. The updater prefix also avoids current binaries.
-                    // Current packages skip this CLI fallback below.
+                    // A scoped settings path, short enough to keep the agent's helper pipe
+                    // and generated name under the 260-character service launch limit.
                     AddAgentArgument(arguments, "TemporaryScopedSettingsPath",
                         Path.Combine(ProgramDataRoot, "Logs", "AlmetiaPlatformAnonymous-" + currentPid + ".msh"), true);
                 if (!File.Exists(Path.Combine(AppDir, "MeshServiceAnonymous.exe")))
@@ -156,9 +151,8 @@ namespace MeshCentralRouter
                     { UseShellExecute = false, CreateNoWindow = true };
                     meshInfo.EnvironmentVariables["MESH_SETTINGSFILE"] = settingsPath;
                 }
-                var info = meshInfo;
-                string text = NativeProgram.ReadToEnd(info);
-                if (!NativeProgram.ElevationSucceeded(text) || text.IndexOf("MeshID", StringComparison.OrdinalIgnoreCase) < 0)
+                string output = NativeProgram.ReadToEnd(meshInfo);
+                if (!NativeProgram.ElevationSucceeded(output) || output.IndexOf("MeshID", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     NativeProgram.ShowMessage(this, T("بررسی اولیه نسخه موقت ناموفق بود؛ شناسه یا دسترسی ویندوز تأیید نشد.", "Temporary package did not identify itself safely."), "Almetia");
                     return;

@@ -88,11 +88,11 @@ namespace MeshCentralRouter {
             if (mesh == null) {
                 agentDeploymentBusy = false;
                 selectionStatus.Text = "ابتدا گروه مقصد را انتخاب کنید.";
-                selectionStatus.Foreground = (Brush)Brush("#D64B5D");
+                selectionStatus.Foreground = Brush("#D64B5D");
                 return;
             }
             selectionStatus.Text = (install ? "در حال نصب سرویس ریموتو…" : "در حال اجرای ریموتو…");
-            selectionStatus.Foreground = (Brush)Brush("#157CA8");
+            selectionStatus.Foreground = Brush("#157CA8");
             agentDeploymentBusy = true;
             WriteServiceDiagnostic("Version=" + AppVersion + "; deployment=" + ((install ? "service" : (fullTemporary ? "full-temporary" : "limited-temporary"))) + "; selected group=" + mesh.name);
             // When upgrading from a running limited agent to a service or full temporary agent,
@@ -118,63 +118,63 @@ namespace MeshCentralRouter {
                         throw new InvalidOperationException(install ? T("سرویس نصب و اجرا شد، اما اتصال آن به گروه انتخاب\u200Cشده در سرور تأیید نشد.", "The service was installed and started, but its connection to the selected group was not confirmed by the server.") : T("اتصال موقت اجرا شد، اما اتصال آن به گروه انتخاب\u200Cشده در سرور تأیید نشد.", "Temporary access started, but its connection to the selected group was not confirmed by the server."));
                     }
                     selectionStatus.Text = (install ? T("● سرویس ریموتو نصب شد", "● Almetia service installed") : (temporaryAgentLimited ? T("● اتصال موقت محدود فعال است", "● Limited temporary access is active") : T("● اتصال موقت کامل فعال است", "● Full temporary access is active")));
-                    selectionStatus.Foreground = (Brush)Brush("#1BAA68");
+                    selectionStatus.Foreground = Brush("#1BAA68");
                     UpdateAgentActionButtons(false);
                     UpdateHomeLocalServiceState();
                 }
-                catch (OperationCanceledException ex2) {
+                catch (OperationCanceledException ex) {
                     // Cancelling elevation only counts as declining automatic temporary access if
                     // no temporary agent is left running. A limited agent that is still up keeps
                     // the user connected, and the message says so.
                     automaticTemporaryAccessDeclined = !TemporaryAgentIsRunning();
                     WriteServiceDiagnostic("Temporary access cancelled by the user.");
-                    selectionStatus.Text = ((temporaryAgentLimited && TemporaryAgentIsRunning()) ? T("ارتقای دسترسی لغو شد؛ اتصال محدود ادامه دارد.", "Elevation was cancelled; limited access remains active.") : ex2.Message);
-                    selectionStatus.Foreground = (Brush)Brush("#A66A18");
+                    selectionStatus.Text = ((temporaryAgentLimited && TemporaryAgentIsRunning()) ? T("ارتقای دسترسی لغو شد؛ اتصال محدود ادامه دارد.", "Elevation was cancelled; limited access remains active.") : ex.Message);
+                    selectionStatus.Foreground = Brush("#A66A18");
                     if (homeLocalServiceStatus != null) {
-                        homeLocalServiceStatus.Text = ex2.Message;
-                        homeLocalServiceStatus.Foreground = (Brush)Brush("#A66A18");
+                        homeLocalServiceStatus.Text = ex.Message;
+                        homeLocalServiceStatus.Foreground = Brush("#A66A18");
                     }
                 }
-                catch (Win32Exception ex3) {
+                catch (Win32Exception ex) {
                     // Native error 1223 is ERROR_CANCELLED, which Windows returns when the user
                     // declines the UAC prompt. It is reported as a cancellation with a warning
                     // colour and no error dialog. Every other Win32 error is logged and shown with
                     // the log path.
-                    string text = ((ex3.NativeErrorCode == 1223) ? T("اجرای اتصال موقت توسط کاربر لغو شد.", "Temporary access was cancelled by the user.") : ex3.Message);
-                    if (ex3.NativeErrorCode == 1223) {
+                    string message = ((ex.NativeErrorCode == 1223) ? T("اجرای اتصال موقت توسط کاربر لغو شد.", "Temporary access was cancelled by the user.") : ex.Message);
+                    if (ex.NativeErrorCode == 1223) {
                         automaticTemporaryAccessDeclined = !TemporaryAgentIsRunning();
                         if (temporaryAgentLimited && TemporaryAgentIsRunning()) {
-                            text = T("ارتقای دسترسی لغو شد؛ اتصال محدود ادامه دارد.", "Elevation was cancelled; limited access remains active.");
+                            message = T("ارتقای دسترسی لغو شد؛ اتصال محدود ادامه دارد.", "Elevation was cancelled; limited access remains active.");
                         }
                         WriteServiceDiagnostic("Temporary access UAC cancelled by the user.");
-                        selectionStatus.Text = text;
-                        selectionStatus.Foreground = (Brush)Brush("#A66A18");
+                        selectionStatus.Text = message;
+                        selectionStatus.Foreground = Brush("#A66A18");
                         if (homeLocalServiceStatus != null) {
-                            homeLocalServiceStatus.Text = text;
-                            homeLocalServiceStatus.Foreground = (Brush)Brush("#A66A18");
+                            homeLocalServiceStatus.Text = message;
+                            homeLocalServiceStatus.Foreground = Brush("#A66A18");
                         }
                         return;
                     }
-                    WriteServiceDiagnostic("Install Win32 error: " + text);
-                    selectionStatus.Text = text;
-                    selectionStatus.Foreground = (Brush)Brush("#D64B5D");
+                    WriteServiceDiagnostic("Install Win32 error: " + message);
+                    selectionStatus.Text = message;
+                    selectionStatus.Foreground = Brush("#D64B5D");
                     if (homeLocalServiceStatus != null) {
-                        homeLocalServiceStatus.Text = text;
-                        homeLocalServiceStatus.Foreground = (Brush)Brush("#C7354B");
+                        homeLocalServiceStatus.Text = message;
+                        homeLocalServiceStatus.Foreground = Brush("#C7354B");
                     }
                     // The U+200E mark keeps a left-to-right path in order when it is shown inside
                     // right-to-left Persian text.
-                    ShowAlignedMessage(T("خطای راه\u200Cاندازی سرویس ریموتو", "Almetia Service Startup Error"), text + "\n\n" + T("مسیر گزارش خطا:\n", "Error log path:\n") + "\u200E" + ServiceDiagnosticLogPath(), autoClose: true);
+                    ShowAlignedMessage(T("خطای راه\u200Cاندازی سرویس ریموتو", "Almetia Service Startup Error"), message + "\n\n" + T("مسیر گزارش خطا:\n", "Error log path:\n") + "\u200E" + ServiceDiagnosticLogPath(), autoClose: true);
                 }
-                catch (Exception ex4) {
-                    WriteServiceDiagnostic("Install error: " + ex4);
-                    selectionStatus.Text = ex4.Message;
-                    selectionStatus.Foreground = (Brush)Brush("#D64B5D");
+                catch (Exception ex) {
+                    WriteServiceDiagnostic("Install error: " + ex);
+                    selectionStatus.Text = ex.Message;
+                    selectionStatus.Foreground = Brush("#D64B5D");
                     if (homeLocalServiceStatus != null) {
-                        homeLocalServiceStatus.Text = ex4.Message;
-                        homeLocalServiceStatus.Foreground = (Brush)Brush("#C7354B");
+                        homeLocalServiceStatus.Text = ex.Message;
+                        homeLocalServiceStatus.Foreground = Brush("#C7354B");
                     }
-                    ShowAlignedMessage(T("خطای راه\u200Cاندازی سرویس ریموتو", "Almetia Service Startup Error"), ex4.Message + "\n\n" + T("مسیر گزارش خطا:\n", "Error log path:\n") + "\u200E" + ServiceDiagnosticLogPath(), autoClose: true);
+                    ShowAlignedMessage(T("خطای راه\u200Cاندازی سرویس ریموتو", "Almetia Service Startup Error"), ex.Message + "\n\n" + T("مسیر گزارش خطا:\n", "Error log path:\n") + "\u200E" + ServiceDiagnosticLogPath(), autoClose: true);
                 }
             }
             finally {

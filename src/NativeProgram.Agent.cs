@@ -60,16 +60,16 @@ namespace MeshCentralRouter
                 using (Process process = Process.Start(start))
                 {
                     if (process == null) return HelperExitMarker + "-1";
-                    string text = "";
+                    string output = "";
                     if (outputFile == null)
                     {
                         // The error stream is read alongside, so a helper filling it cannot block.
                         Task<string> errors = process.StandardError.ReadToEndAsync();
-                        text = process.StandardOutput.ReadToEnd() + errors.Result;
+                        output = process.StandardOutput.ReadToEnd() + errors.Result;
                     }
                     process.WaitForExit();
-                    if (outputFile != null && File.Exists(outputFile)) text = File.ReadAllText(outputFile, Encoding.UTF8);
-                    return text.TrimEnd() + Environment.NewLine + HelperExitMarker + process.ExitCode;
+                    if (outputFile != null && File.Exists(outputFile)) output = File.ReadAllText(outputFile, Encoding.UTF8);
+                    return output.TrimEnd() + Environment.NewLine + HelperExitMarker + process.ExitCode;
                 }
             }
             catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
