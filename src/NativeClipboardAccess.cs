@@ -5,7 +5,7 @@ using System.Windows;
 
 namespace MeshCentralRouter
 {
-	/// <summary>Accès texte au presse-papiers, avec nouvelles tentatives tant qu'il est occupé. Écrire null ne fait rien ; une chaîne vide efface le presse-papiers.</summary>
+	/// <summary>Text access to the clipboard, retried while it is busy. Writing null does nothing; an empty string clears the clipboard.</summary>
 	internal static class NativeClipboardAccess
 	{
 		internal static async Task<string> Read()

@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
-using MeshCentralRouter.Properties;
 
 namespace MeshCentralRouter
 {
@@ -232,7 +231,7 @@ namespace MeshCentralRouter
             {
                 // The window closes when the WebView2 runtime is not available.
                 if (!await NativeProgram.EnsureWebView2RuntimeAsync(this)) { Close(); return; }
-                var fileServerOrigin = invitationUri.GetLeftPart(UriPartial.Authority);
+                var invitationOrigin = invitationUri.GetLeftPart(UriPartial.Authority);
                 // The profile folder is separate for each assembly version, so each build starts
                 // with its own WebView2 data.
                 string userData = Path.Combine(
@@ -252,11 +251,11 @@ namespace MeshCentralRouter
                 // are sent as extended. Releases run in reverse order of the presses, so Ctrl+V
                 // goes down 17, down 86, up 86, up 17. A write with paste set sends that combo
                 // (flags 8, key 86) after the host confirms.
-                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"(function(){var pending=null,watchId=null,watchDesktop=null;function post(value){try{window.chrome.webview.postMessage(value);}catch(e){}}function installHook(d){if(!d.__almetiaClipboardHook){d.__almetiaClipboardHook=true;var previous=d.xxOnControlCommand;d.xxOnControlCommand=function(raw){var message;try{message=JSON.parse(raw);}catch(e){}if(message&&message.type==='almetiaClipboard'){if(message.action==='changed'){if(message.requestId===watchId&&watchDesktop===d&&d.State===3&&message.ok&&typeof message.text==='string')post('clipboard-text:'+message.text);return;}if(!pending||message.requestId!==pending.id)return;var operation=pending;pending=null;if(!message.ok){post('clipboard-error');return;}if(message.action==='read'&&typeof message.text==='string')post('clipboard-text:'+message.text);if(message.action==='write'&&operation.paste&&window.__almetiaSendCombo)window.__almetiaSendCombo(8,86);return;}return previous.call(d,raw);};}}window.__almetiaClipboardTransfer=function(action,text,paste){var d=window.desktop;if(!d||d.State!==3||!d.sendCtrlMsg||pending)return false;var id=Date.now().toString(36)+'-'+Math.random().toString(36).slice(2);pending={id:id,paste:paste===true};installHook(d);d.sendCtrlMsg(JSON.stringify({ctrlChannel:'102938',type:'almetiaClipboard',action:action,text:text,requestId:id}));setTimeout(function(){if(pending&&pending.id===id){pending=null;post('clipboard-error');}},5000);return true;};window.__almetiaSendCombo=function(flags,key){var d=window.desktop;if(!d||d.State!==3||!d.m||!d.m.SendKeyMsgKC||!d.m.KeyAction)return false;var a=[],b=[],k=d.m.KeyAction;if(flags&1){a.push([k.DOWN,16,false]);b.push([k.UP,16,false]);}if(flags&2){a.push([k.DOWN,18,false]);b.push([k.UP,18,false]);}if(flags&8){a.push([k.DOWN,17,false]);b.push([k.UP,17,false]);}if(flags&16){a.push([k.DOWN,91,true]);b.push([k.UP,91,true]);}if(key){var ex=(key>=33&&key<=40)||key===45||key===46;a.push([k.DOWN,key,ex]);b.push([k.UP,key,ex]);}b.reverse();d.m.SendKeyMsgKC(a.concat(b));return true;};if(typeof setInterval==='function')setInterval(function(){var d=window.desktop;if(!d||d.State!==3||!d.sendCtrlMsg){watchId=null;watchDesktop=null;return;}if(watchDesktop===d)return;if(pending)return;/* Baseline is kept by the host watcher; never fetch old private text. */installHook(d);watchDesktop=d;watchId='watch-'+Date.now().toString(36)+'-'+Math.random().toString(36).slice(2);d.sendCtrlMsg(JSON.stringify({ctrlChannel:'102938',type:'almetiaClipboard',action:'watch',requestId:watchId}));},250);})();");
+                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(NativeDesktopToolbar.ClipboardScript);
                 // Ctrl+Alt+Del request. One request can be pending at a time. A reply with result
                 // 1 is success. Any other result, or no reply within 5000 ms, posts 'sas-error:'
                 // followed by the result or 'timeout'.
-                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"(function(){var pending=null;window.__almetiaSendSas=function(){var d=window.desktop;if(!d||d.State!==3||!d.sendCtrlMsg||pending)return false;if(!d.__almetiaSasHook){d.__almetiaSasHook=true;var previous=d.xxOnControlCommand;d.xxOnControlCommand=function(raw){var m;try{m=JSON.parse(raw);}catch(e){}if(m&&m.type==='almetiaSas'){if(pending===m.requestId){pending=null;if(m.result!==1)window.chrome.webview.postMessage('sas-error:'+m.result);}return;}return previous.call(d,raw);};}var id='sas-'+Date.now().toString(36)+'-'+Math.random().toString(36).slice(2);pending=id;d.sendCtrlMsg(JSON.stringify({ctrlChannel:'102938',type:'almetiaSas',requestId:id}));setTimeout(function(){if(pending===id){pending=null;window.chrome.webview.postMessage('sas-error:timeout');}},5000);return true;};})();");
+                await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(NativeDesktopToolbar.SasScript);
                 await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                     NativeDesktopToolbar.BuildViewScript());
                 web.CoreWebView2.Settings.AreDevToolsEnabled = false;
@@ -278,7 +277,6 @@ namespace MeshCentralRouter
                     // Marking new-window requests handled means no popup window is opened.
                     e.Handled = true;
                 };
-                string fileServerOriginScope = fileServerOrigin;
                 web.CoreWebView2.ServerCertificateErrorDetected +=
                     delegate(
                         object sender,
@@ -295,7 +293,7 @@ namespace MeshCentralRouter
                                 out requestUri)
                             && string.Equals(
                                 requestUri.GetLeftPart(UriPartial.Authority),
-                                fileServerOriginScope,
+                                invitationOrigin,
                                 StringComparison.OrdinalIgnoreCase))
                         {
                             e.Action =
@@ -306,7 +304,7 @@ namespace MeshCentralRouter
                     };
                 // Scope the invitation client ID header to the invitation's origin.
                 web.CoreWebView2.AddWebResourceRequestedFilter(
-                    fileServerOriginScope + "/*",
+                    invitationOrigin + "/*",
                     CoreWebView2WebResourceContext.All);
                 web.CoreWebView2.WebResourceRequested += delegate(
                     object sender,
@@ -319,7 +317,7 @@ namespace MeshCentralRouter
                             out requestUri)
                         && string.Equals(
                             requestUri.GetLeftPart(UriPartial.Authority),
-                            fileServerOriginScope,
+                            invitationOrigin,
                             StringComparison.OrdinalIgnoreCase))
                     {
                         // The client id header is added only for requests to the invitation
@@ -348,7 +346,7 @@ namespace MeshCentralRouter
                     if (!Uri.TryCreate(e.Source, UriKind.Absolute, out source)
                         || !string.Equals(
                             source.GetLeftPart(UriPartial.Authority),
-                            fileServerOrigin,
+                            invitationOrigin,
                             StringComparison.OrdinalIgnoreCase))
                     {
                         return;
@@ -421,15 +419,15 @@ return JSON.stringify({cookie:authCookie,path:decodeURIComponent(domainUrl)});
                 // ExecuteScriptAsync returns the result JSON-encoded. A null result arrives as
                 // "null" and deserializes to null, and a string arrives quoted, hence the double
                 // deserialization.
-                string sessionScript = serializer.Deserialize<string>(sessionJson);
+                string sessionText = serializer.Deserialize<string>(sessionJson);
                 // guestConnected is checked again because the connection may have dropped during
                 // the await.
-                if (!guestConnected || string.IsNullOrEmpty(sessionScript))
+                if (!guestConnected || string.IsNullOrEmpty(sessionText))
                     throw new InvalidOperationException(TGuest(
                         "فایل\u200Cها برای این نشست فعال نیستند.",
                         "Files are not available for this session."));
                 Dictionary<string, object> session = serializer.Deserialize<
-                    Dictionary<string, object>>(sessionScript);
+                    Dictionary<string, object>>(sessionText);
                 string fileCookie = Convert.ToString(session["cookie"]);
                 string basePath = Convert.ToString(session["path"]);
                 Uri fileUri = new Uri(invitationUri.GetLeftPart(UriPartial.Authority)
@@ -589,16 +587,15 @@ return JSON.stringify({cookie:authCookie,path:decodeURIComponent(domainUrl)});
                         return;
                     }
                     string text = send ? await NativeClipboardAccess.Read() : string.Empty;
-                    string source = text;
                     // Sending an empty clipboard is refused here. Receiving passes empty text,
                     // which the page script does not use for a read.
-                    if (send && source.Length == 0) {
+                    if (send && text.Length == 0) {
                         GuestToolError(TGuest("کلیپ\u200Cبورد ویندوز خالی است.", "The Windows clipboard is empty."));
                         return;
                     }
                     // Serializing produces a quoted JavaScript string literal, so quotes and
                     // newlines in the text cannot break out of the script.
-                    string literal = new JavaScriptSerializer().Serialize(source);
+                    string literal = new JavaScriptSerializer().Serialize(text);
                     string result = await web.ExecuteScriptAsync(
                         "window.__almetiaClipboardTransfer('" + (send ? "write" : "read")
                         + "'," + literal + ",false);");

@@ -12,9 +12,9 @@ using System.Windows.Threading;
 namespace MeshCentralRouter {
 internal sealed class NativeHostSessions : IDisposable {
     private readonly Func<bool> persian; private Window window; private StackPanel rows; private TextBlock summary;
-    private Button all; private bool busy;private readonly DispatcherTimer timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
+    private Button disconnectAllButton; private bool busy;private readonly DispatcherTimer timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
     private readonly Dictionary<int,string> trustedProcesses=new Dictionary<int,string>();
-    private readonly JavaScriptSerializer json=new JavaScriptSerializer();
+    private readonly JavaScriptSerializer serializer=new JavaScriptSerializer();
     private List<HostSession> last=new List<HostSession>();
     private sealed class HostConsent{internal string Pipe,Id,Name; internal long Expires;}
     private List<HostConsent> pending=new List<HostConsent>();
@@ -36,7 +36,7 @@ internal sealed class NativeHostSessions : IDisposable {
         if(!disposed && !busy){
             busy=true;
             try{
-                List<HostSession> found=await System.Threading.Tasks.Task.Run(new Func<List<HostSession>>(this.ReadSessions));
+                List<HostSession> found=await System.Threading.Tasks.Task.Run(ReadSessions);
                 // The result is discarded if Dispose ran while the background read was in
                 // progress, so no window is recreated after shutdown.
                 if(!disposed){last=found;Render(found);RenderConsent();}
@@ -45,7 +45,7 @@ internal sealed class NativeHostSessions : IDisposable {
                 // until a later poll succeeds.
                 if(window!=null && window.IsVisible){
                     summary.Text=T("وضعیت نشست\u200Cها نامشخص است؛ در حال بررسی دوباره…","Session status unavailable; retrying…");
-                    all.IsEnabled=false;
+                    disconnectAllButton.IsEnabled=false;
                     foreach(Grid row in rows.Children.OfType<Grid>())foreach(Button b in row.Children.OfType<Button>())b.IsEnabled=false;
                 }
             }
@@ -91,7 +91,7 @@ internal sealed class NativeHostSessions : IDisposable {
             // written to a process whose image and creation time have not passed the publisher
             // check.
             uint serverPid;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(),out serverPid) || !Trusted((int)serverPid))throw new UnauthorizedAccessException();
-            byte[] json=Encoding.UTF8.GetBytes(this.json.Serialize(command)); byte[] outgoing=new byte[json.Length+4];
+            byte[] json=Encoding.UTF8.GetBytes(serializer.Serialize(command)); byte[] outgoing=new byte[json.Length+4];
             // The prefix is the total frame length including these four bytes, in machine byte
             // order as BitConverter writes it.
             Buffer.BlockCopy(BitConverter.GetBytes(outgoing.Length),0,outgoing,0,4); Buffer.BlockCopy(json,0,outgoing,4,json.Length);
@@ -101,7 +101,7 @@ internal sealed class NativeHostSessions : IDisposable {
             // The length prefix counts its own four bytes, so a body of n bytes is announced as
             // n+4; anything under 4 or over 65536 is rejected before allocating.
             byte[] header=Read(pipe,4); int size=BitConverter.ToInt32(header,0); if(size<4 || size>65536)throw new System.IO.InvalidDataException();
-            return this.json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(Read(pipe,size-4)));
+            return serializer.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(Read(pipe,size-4)));
         }
     }
     private static byte[] Read(NamedPipeClientStream pipe,int count){
@@ -137,11 +137,11 @@ internal sealed class NativeHostSessions : IDisposable {
         summary=new TextBlock{FontWeight=FontWeights.Bold,Foreground=Brushes.DarkRed,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,10)};
         root.Children.Add(summary); rows=new StackPanel();
         root.Children.Add(new ScrollViewer{Content=rows,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxHeight=Math.Max(80,SystemParameters.WorkArea.Height-200)});
-        all=new Button{Content=T("قطع همهٔ نشست\u200Cهای متصل به من","Disconnect all sessions to me"),Height=34,Margin=new Thickness(0,10,0,0),Background=Brushes.MistyRose};
+        disconnectAllButton=new Button{Content=T("قطع همهٔ نشست\u200Cهای متصل به من","Disconnect all sessions to me"),Height=34,Margin=new Thickness(0,10,0,0),Background=Brushes.MistyRose};
         // Uses the snapshot from the last successful poll, which may already be stale by the time
         // the click runs.
-        all.Click+=async delegate{await Disconnect(last.ToArray(),true);};
-        root.Children.Add(all); window.Content=root;
+        disconnectAllButton.Click+=async delegate{await Disconnect(last.ToArray(),true);};
+        root.Children.Add(disconnectAllButton); window.Content=root;
         window.Closing+=delegate(object sender,System.ComponentModel.CancelEventArgs e){
             // The window cannot be closed by the user while sessions are listed; it only hides
             // once a poll reports zero sessions or after disposal.
@@ -158,14 +158,14 @@ internal sealed class NativeHostSessions : IDisposable {
         if(sessions.Count==0){if(window!=null)window.Hide();return;}
         EnsureWindow();rows.Children.Clear();
         summary.Text=T("● اتصال فعال به صفحهٔ شما: ","● Active connections to your desktop: ")+sessions.Count+(incomplete?T("\nوضعیت برخی ایجنت\u200Cها هنوز تأیید نشده است.","\nSome agents have not reported their status."):"");
-        all.IsEnabled=true;
-        foreach(HostSession selected in sessions){
+        disconnectAllButton.IsEnabled=true;
+        foreach(HostSession session in sessions){
             Grid row=new Grid{Margin=new Thickness(0,4,0,4)};row.ColumnDefinitions.Add(new ColumnDefinition());row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(70)});
-            string label=selected.Guest?T("مهمان (بدون هویت تأییدشده)","Guest (identity not verified)"):
-                (String.IsNullOrWhiteSpace(selected.Name)?T("کاربر واردشده","Signed-in user"):selected.Name);
-            row.Children.Add(new TextBlock{Text=label+"\n"+selected.Started.ToString("HH:mm:ss")+"  |  "+(selected.ViewOnly?T("فقط مشاهده","View only"):T("کنترل صفحه","Desktop control")),TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,8,0)});
-            Button b=new Button{Content=T("قطع","Stop"),Height=32,VerticalAlignment=VerticalAlignment.Center};
-            b.Click+=async delegate {await Disconnect(new HostSession[]{selected},false);}; Grid.SetColumn(b,1);row.Children.Add(b);
+            string label=session.Guest?T("مهمان (بدون هویت تأییدشده)","Guest (identity not verified)"):
+                (String.IsNullOrWhiteSpace(session.Name)?T("کاربر واردشده","Signed-in user"):session.Name);
+            row.Children.Add(new TextBlock{Text=label+"\n"+session.Started.ToString("HH:mm:ss")+"  |  "+(session.ViewOnly?T("فقط مشاهده","View only"):T("کنترل صفحه","Desktop control")),TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,8,0)});
+            Button stop=new Button{Content=T("قطع","Stop"),Height=32,VerticalAlignment=VerticalAlignment.Center};
+            stop.Click+=async delegate {await Disconnect(new HostSession[]{session},false);}; Grid.SetColumn(stop,1);row.Children.Add(stop);
             rows.Children.Add(row);
         }
         if(!window.IsVisible)window.Show();
@@ -177,7 +177,7 @@ internal sealed class NativeHostSessions : IDisposable {
         busy=true;
         if(NativeProgram.SystemMessage(window,T("نشست انتخاب\u200Cشده و انتقال فایل وابسته به آن قطع شود؟","Disconnect the selected session(s) and their file transfers?"),
                 "Almetia",MessageBoxButton.YesNo,MessageBoxImage.Question,persian())!=MessageBoxResult.Yes){busy=false;return;}
-        all.IsEnabled=false;
+        disconnectAllButton.IsEnabled=false;
         try{await System.Threading.Tasks.Task.Run(delegate{
             foreach(HostSession s in sessions){
                 Dictionary<string,object> response=Request(s.Pipe,new Dictionary<string,object>{{"cmd","almetiaHostDisconnect"},{"id",s.Id}});
