@@ -23,16 +23,16 @@ namespace MeshCentralRouter
             int entry, offset, size;
             if (!FindCertificateTable(agent, out entry, out offset, out size) || offset + size != agent.Length)
                 throw new InvalidDataException(UnsignedBaseMessage);
-            byte[] text = new UTF8Encoding(false).GetBytes(settings ?? "");
+            byte[] settingsBytes = new UTF8Encoding(false).GetBytes(settings ?? "");
             byte[] marker = Encoding.ASCII.GetBytes(SettingsMarker);
-            int used = text.Length + 4 + marker.Length;
+            int used = settingsBytes.Length + 4 + marker.Length;
             int block = (used + 7) / 8 * 8;
             byte[] result = new byte[agent.Length + block];
             Buffer.BlockCopy(agent, 0, result, 0, agent.Length);
             int at = agent.Length + block - used;
-            Buffer.BlockCopy(text, 0, result, at, text.Length);
-            Buffer.BlockCopy(BitConverter.GetBytes(text.Length), 0, result, at + text.Length, 4);
-            Buffer.BlockCopy(marker, 0, result, at + text.Length + 4, marker.Length);
+            Buffer.BlockCopy(settingsBytes, 0, result, at, settingsBytes.Length);
+            Buffer.BlockCopy(BitConverter.GetBytes(settingsBytes.Length), 0, result, at + settingsBytes.Length, 4);
+            Buffer.BlockCopy(marker, 0, result, at + settingsBytes.Length + 4, marker.Length);
             Buffer.BlockCopy(BitConverter.GetBytes(size + block), 0, result, entry + 4, 4);
             File.WriteAllBytes(destination, result);
         }
@@ -40,8 +40,7 @@ namespace MeshCentralRouter
         // True when the file is a PE image with a certificate (Authenticode) table.
         internal static bool HasCertificateTable(string path)
         {
-            int entry, offset, size;
-            return !string.IsNullOrEmpty(path) && File.Exists(path) && FindCertificateTable(File.ReadAllBytes(path), out entry, out offset, out size);
+            return !string.IsNullOrEmpty(path) && File.Exists(path) && FindCertificateTable(File.ReadAllBytes(path), out _, out _, out _);
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace MeshCentralRouter
                 try { tcp = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch (Exception) { return; }
                 if (!Track(tcp)) return;
-                Task serve = Serve(tcp);
+                _ = Serve(tcp);
             }
         }
 

@@ -146,8 +146,8 @@ namespace MeshCentralRouter
                 // which picks the loader by process bitness.
                 var architecture = Environment.Is64BitOperatingSystem ? "X64" : "X86";
                 if ((Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "").IndexOf("ARM64", StringComparison.OrdinalIgnoreCase) >= 0) architecture = "ARM64";
-                var localBootstrapper = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MicrosoftEdgeWebView2RuntimeInstaller" + architecture + ".exe");
-                var installer = localBootstrapper;
+                var localInstaller = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MicrosoftEdgeWebView2RuntimeInstaller" + architecture + ".exe");
+                var installer = localInstaller;
                 // An installer shipped next to the executable takes precedence; otherwise the
                 // embedded bootstrapper is unpacked to temp.
                 if (!File.Exists(installer))
@@ -159,8 +159,8 @@ namespace MeshCentralRouter
                 }
                 // UseShellExecute is required so Windows can show an elevation prompt for the
                 // installer.
-                var process = new ProcessStartInfo(installer, "/silent /install") { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(installer) };
-                var child = Process.Start(process);
+                var startInfo = new ProcessStartInfo(installer, "/silent /install") { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(installer) };
+                var child = Process.Start(startInfo);
                 if (child == null) throw new InvalidOperationException("نصب\u200Cکننده WebView2 اجرا نشد.");
                 await Task.Run(() => child.WaitForExit());
                 // The runtime may be reported a little after the installer exits, so it is polled
@@ -169,15 +169,15 @@ namespace MeshCentralRouter
                 // The error text depends on which installer ran: the local offline one suggests
                 // running it as administrator, the embedded bootstrapper suggests checking the
                 // internet connection.
-                if (!HasCompatibleWebView2Runtime()) throw new InvalidOperationException(File.Exists(localBootstrapper) ? "نصب WebView2 کامل نشد. نصب\u200Cکننده آفلاین را با دسترسی مدیر اجرا کنید." : "نصب WebView2 کامل نشد. اتصال اینترنت را بررسی و دوباره تلاش کنید.");
+                if (!HasCompatibleWebView2Runtime()) throw new InvalidOperationException(File.Exists(localInstaller) ? "نصب WebView2 کامل نشد. نصب\u200Cکننده آفلاین را با دسترسی مدیر اجرا کنید." : "نصب WebView2 کامل نشد. اتصال اینترنت را بررسی و دوباره تلاش کنید.");
                 return true;
             }
             catch (Win32Exception ex)
             {
                 // Error 1223 means the user cancelled the elevation prompt, which gets its own
                 // Persian message.
-                var finalMessage = ex.NativeErrorCode == 1223 ? "نصب WebView2 توسط کاربر لغو شد." : "نصب WebView2 اجرا نشد: " + ex.Message;
-                AlmetiaUiAssets.ShowMessage(owner, fa ? finalMessage : "Could not install WebView2: " + ex.Message, fa ? "ریموتو" : "Almetia", MessageBoxButton.OK, MessageBoxImage.Error, fa);
+                var persianMessage = ex.NativeErrorCode == 1223 ? "نصب WebView2 توسط کاربر لغو شد." : "نصب WebView2 اجرا نشد: " + ex.Message;
+                AlmetiaUiAssets.ShowMessage(owner, fa ? persianMessage : "Could not install WebView2: " + ex.Message, fa ? "ریموتو" : "Almetia", MessageBoxButton.OK, MessageBoxImage.Error, fa);
                 return false;
             }
             catch (Exception ex)

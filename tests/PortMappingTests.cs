@@ -23,7 +23,7 @@ namespace MeshCentralRouter.Tests
                 {
                     TcpClient peer;
                     try { peer = await echo.AcceptTcpClientAsync(); } catch (Exception) { return; }
-                    Task copy = Task.Run(async () => { using (peer) { try { await peer.GetStream().CopyToAsync(peer.GetStream()); } catch (IOException) { } } });
+                    _ = Task.Run(async () => { using (peer) { try { await peer.GetStream().CopyToAsync(peer.GetStream()); } catch (IOException) { } } });
                 }
             });
         }
@@ -71,9 +71,9 @@ namespace MeshCentralRouter.Tests
                 {
                     await first.ConnectAsync(IPAddress.Loopback, session.LocalPort);
                     await second.ConnectAsync(IPAddress.Loopback, session.LocalPort);
-                    Task<string> a = RoundTrip(first, "first connection " + new string('a', 100000));
-                    Task<string> b = RoundTrip(second, "second connection");
-                    string[] echoed = await Within(Task.WhenAll(a, b), 10000);
+                    Task<string> firstEcho = RoundTrip(first, "first connection " + new string('a', 100000));
+                    Task<string> secondEcho = RoundTrip(second, "second connection");
+                    string[] echoed = await Within(Task.WhenAll(firstEcho, secondEcho), 10000);
                     Assert.Equal("first connection " + new string('a', 100000), echoed[0]);
                     Assert.Equal("second connection", echoed[1]);
                 }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MeshCentralRouter.Tests
 {
-    public class ServerConnectionTests
+    public class MeshCentralServerTests
     {
         private static void WaitFor(Func<bool> condition)
         {
