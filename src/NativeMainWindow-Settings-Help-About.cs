@@ -341,7 +341,7 @@ namespace MeshCentralRouter
             {
                 // headings and details are parallel arrays and must stay the same length and
                 // order; each index pairs one heading with its body text.
-                page.Children.Add(HelpTopic(persian ? headings[index] : headings[index], persian ? details[index] : details[index]));
+                page.Children.Add(HelpTopic(headings[index], details[index]));
             }
             // A scroll viewer wraps the page because expanded topics can grow taller than the
             // window.

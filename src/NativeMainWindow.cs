@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
-using MeshCentralRouter;
 
 namespace MeshCentralRouter
 {
